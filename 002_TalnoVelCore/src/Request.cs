@@ -1,0 +1,124 @@
+using System;
+using System.Linq;
+using Utilities;
+using Utilities.Browser;
+
+namespace TalnoVelCore {
+    /// <summary>
+    /// A membership request is either scraped from the page, with Container set, or read back from
+    /// a sheet row, with RowNumberInSpreadSheet set.
+    /// </summary>
+    public class Request {
+        public class QuestionAndAnswer {
+            public string Question {
+                get;
+                set;
+            }
+            public string Answer {
+                get;
+                set;
+            }
+        }
+        public int RowNumberInSpreadSheet {
+            get; set;
+        }
+
+        /// <summary>
+        /// Unique per user
+        /// </summary>
+        public int CountOfUserAppearanceInSpreadsheet {
+            get; set;
+        }
+
+        public DateTime ScrapeTimeUTC {
+            get; set;
+        }
+        public string GroupName {
+            get;
+            set;
+        }
+
+        public string UserName {
+            get; set;
+        }
+        public string UserId {
+            get; set;
+        }
+        public string UserProfileUrl {
+            get; set;
+        }
+        public QuestionAndAnswer[] QuestionAndAnswers {
+            get; set;
+        }
+        /// <summary>
+        /// Flattens to question1, answer1, question2, answer2, and so on.
+        /// </summary>
+        public string[] QuestionAndAnswersPair {
+            get {
+                return QuestionAndAnswers.SelectMany(q => new string[] { q.Question, q.Answer }).ToArray();
+            }
+        }
+        public DateTime? TimeUTC {
+            get; set;
+        }
+
+        /// <summary>
+        /// Number of friend that have this person
+        /// </summary>
+        public int? FriendCount {
+            get; set;
+        }
+        /// <summary>
+        /// Number of friend that have this person and join the group
+        /// </summary>
+        public int? FriendInGroupCount {
+            get; set;
+        }
+        /// <summary>
+        /// Number of group that join by this person
+        /// </summary>
+        public int? GroupInCommonCount {
+            get; set;
+        }
+        /// <summary>
+        /// Number of group that join by this person and those group are not joined with the group
+        /// </summary>
+        public int? OtherGroupCount { get; set; }
+        /// <summary>
+        /// other fields that is found but not recognized
+        /// </summary>
+        public string[] OtherFields {
+            get; set;
+        }
+
+        /// <summary>
+        /// calc on C# side, only for informational
+        /// </summary>
+        public string Inviter {
+            get; set;
+        }
+
+        /// <summary>
+        /// This is set only for scraped requests; approving and declining need it.
+        /// </summary>
+        public BrowserElement Container {
+            get; set;
+        }
+
+        /// <summary>
+        /// Compares id, name, and the questions and answers in order. Group, times and counts are
+        /// ignored, since Append calls this only within one user and group. A null
+        /// QuestionAndAnswers throws.
+        /// </summary>
+        public bool EqualsTo(Request other) {
+            if (UserId != other.UserId) return false;
+            if (UserName != other.UserName) return false;
+            if (QuestionAndAnswers.Length != other.QuestionAndAnswers.Length) return false;
+            for (int i = 0; i < QuestionAndAnswers.Length; i++) {
+                if (QuestionAndAnswers[i].Question != other.QuestionAndAnswers[i].Question) return false;
+                if (QuestionAndAnswers[i].Answer != other.QuestionAndAnswers[i].Answer) return false;
+            }
+            return true;
+        }
+    }
+}

@@ -1,0 +1,95 @@
+using HttpBotFramework.Utilities;
+using System.Collections.Generic;
+
+namespace PelmeVo
+{
+    /// <summary>
+    /// Maps each group to its row in the sheet, with columns A to D holding name, URL, pending post
+    /// count and member request count.
+    /// </summary>
+    internal class GroupStatusSpreadsheet
+    {
+        GoogleSpreadSheet _Spreadsheet;
+        Dictionary<string, int> _GroupIdToRowNumber;
+
+        public GroupStatusSpreadsheet(string url)
+        {
+            _Spreadsheet = new GoogleSpreadSheet(url, false, "SerialPoster", "ClientSecret.json", "google-credential");
+            _Spreadsheet.Open();
+            Initialize();
+        }
+
+        void Initialize()
+        {
+            _GroupIdToRowNumber = new Dictionary<string, int>();
+            // Data starts at row 2; row 1 is never read or written.
+            int startRowNumber = 2;
+
+            while (true)
+            {
+                // Reads 1000 rows per request, e.g. A2:D1001, then A1002:D2001.
+                var data = _Spreadsheet.GetValues<string>($"A{startRowNumber}:D{startRowNumber + 1000 - 1}");
+
+                if (data != null)
+                {
+                    int index = 0;
+
+                    foreach (var row in data)
+                    {
+                        var offset = 0;
+                        var name = offset < row.Length ? row[offset++] : null;
+                        var url = offset < row.Length ? row[offset++] : null;
+                        var pendingPostCount = offset < row.Length ? row[offset++] : null;
+                        var memberRequestCount = offset < row.Length ? row[offset++] : null;
+
+                        if (string.IsNullOrEmpty(url))
+                            continue;
+
+                        var groupId = UrlHelper.GetIdOfGroup(url);
+
+                        // If a group appears twice, its first row is kept.
+                        if (!_GroupIdToRowNumber.ContainsKey(groupId))
+                            _GroupIdToRowNumber.Add(groupId, startRowNumber + index);
+
+                        index++;
+                    }
+                }
+
+                // A null block or one shorter than 1000 rows means the end of the data.
+                if (data == null || data.Length < 1000)
+                    break;
+
+                startRowNumber += 1000;
+            }
+        }
+
+        public void Save(string groupName, string groupUrl, string pendingPostCount, string memberRequestCount)
+        {
+            var groupId = UrlHelper.GetIdOfGroup(groupUrl);
+            int? rowNumber = null;
+
+            if (_GroupIdToRowNumber.ContainsKey(groupId))
+                rowNumber = _GroupIdToRowNumber[groupId];
+
+            var row = new string[][] {
+                new string[] {
+                    groupName,
+                    groupUrl,
+                    pendingPostCount,
+                    memberRequestCount
+                }
+            };
+
+            if (rowNumber.HasValue)
+                _Spreadsheet.SetValues($"A{rowNumber.Value}:D{rowNumber.Value}", row);
+            else
+            {
+                // Appends after the known groups, e.g. with 5 groups known the new one goes to row
+                // 7.
+                rowNumber = _GroupIdToRowNumber.Count + 2;
+                _GroupIdToRowNumber.Add(groupId, rowNumber.Value);
+                _Spreadsheet.InsertValues($"A{rowNumber.Value}:D{rowNumber.Value}", row);
+            }
+        }
+    }
+}

@@ -1,0 +1,39 @@
+/*
+ * Keeps the words of a post's content that System.Net.Mail.MailAddress can parse, and returns them
+ * as an array.
+ */
+using System;
+using System.Linq;
+using System.Threading.Tasks;
+
+using HttpBotFramework.FacebookModels;
+
+using System.Net.Mail;
+
+namespace GroupsMonitorXCore
+{
+    public class Email : MatchEntity
+    {
+        public override async Task<string[]> FindFromContentAsync(Control control, string content, string urlOfEventInPostContent)
+        {
+            // The at-sign test runs first, so only words that contain one are parsed.
+            var res = SplitIntoUniqueWords(content).Where(w => w.Contains('@') && Email.IsValidEmail(w)).ToArray();
+            return res;
+        }
+
+        private static bool IsValidEmail(string text)
+        {
+            try
+            {
+                // Construction succeeding is the whole test, and only a FormatException counts as
+                // invalid.
+                var address = new MailAddress(text);
+                return true;
+            }
+            catch (FormatException)
+            {
+                return false;
+            }
+        }
+    }
+}
