@@ -149,7 +149,7 @@ namespace Utilities
             }
         }
 
-        protected string ReadString(string key, string defaultValue)
+        protected string ReadString(string key, string defaultValue = "")
         {            
             if (IsXmlFormat)
             {
@@ -234,7 +234,7 @@ namespace Utilities
             return WriteString(key, val.ToString());
         }
 
-        protected bool ReadBool(string key, bool defaultValue)
+        protected bool ReadBool(string key, bool defaultValue = false)
         {
             // Any stored number other than 1 reads as false.
             return ReadInt(key, defaultValue ? 1 : 0) == 1;

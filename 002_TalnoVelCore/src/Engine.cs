@@ -31,7 +31,7 @@ namespace TalnoVelCore {
                 if (IsNeedExit) return;
 
                 OnStatus("opening browser");
-                var browser = OpenBrowser(imagePolicy: 0, noFlash: true, reuseProfile: Option.IsReuseProfile);
+                var browser = OpenBrowser(reuseProfile: Option.IsReuseProfile);
                 if (IsNeedExit) return;
 
                 OnStatus("logging in");

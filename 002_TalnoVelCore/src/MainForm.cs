@@ -1,8 +1,6 @@
 using System;
 using System.Linq;
 using Utilities;
-using Utilities.Data;
-using Utilities.Diagnostics;
 using Utilities.UI.InputGroups;
 
 namespace TalnoVelCore {

@@ -32,7 +32,7 @@ namespace TalnoVelCore {
 
         public DateTime ScrapeTimeUTC {
             get; set;
-        }
+        } = DateTime.Now;
         public string GroupName {
             get;
             set;
@@ -106,17 +106,40 @@ namespace TalnoVelCore {
         }
 
         /// <summary>
-        /// Compares id, name, and the questions and answers in order. Group, times and counts are
-        /// ignored, since Append calls this only within one user and group. A null
-        /// QuestionAndAnswers throws.
+        /// Matches on GroupName and UserId plus the question-answer pairs in any order. A null req
+        /// throws NullReferenceException.
         /// </summary>
-        public bool EqualsTo(Request other) {
-            if (UserId != other.UserId) return false;
-            if (UserName != other.UserName) return false;
-            if (QuestionAndAnswers.Length != other.QuestionAndAnswers.Length) return false;
-            for (int i = 0; i < QuestionAndAnswers.Length; i++) {
-                if (QuestionAndAnswers[i].Question != other.QuestionAndAnswers[i].Question) return false;
-                if (QuestionAndAnswers[i].Answer != other.QuestionAndAnswers[i].Answer) return false;
+        public bool EqualsTo( Request req ) {
+            if(
+                this.GroupName != req.GroupName ||
+                this.UserId != req.UserId
+           
+            ) {
+                return false;
+            }
+            // A null list equals only another null list, never an empty one.
+            if( this.QuestionAndAnswers == null && req.QuestionAndAnswers == null ) {
+                return true;
+            }
+            if( this.QuestionAndAnswers != null && req.QuestionAndAnswers == null ) {
+                return false;
+            }
+            if( this.QuestionAndAnswers == null && req.QuestionAndAnswers != null ) {
+                return false;
+            }
+            if(!(this.QuestionAndAnswers.Length == req.QuestionAndAnswers.Length )) {
+                return false;
+            }
+            // Only this side's pairs are looked up in req, so with equal lengths [A, A] and [A, B]
+            // count as equal.
+            for( int i = 0 ; i < this.QuestionAndAnswers.Length ; i++ ) {
+                var qa1 = this.QuestionAndAnswers[i];
+                if( !Array.Exists( req.QuestionAndAnswers, qa2 =>
+                    qa1.Question == qa2.Question &&
+                    qa1.Answer == qa2.Answer
+                ) ) {
+                    return false;
+                }
             }
             return true;
         }

@@ -197,7 +197,8 @@ namespace Utilities.UI
 
         private void MainForm_Resize(object sender, EventArgs e)
         {
-            DoResize();
+            // Mono raises Resize while scaling, before Load has made the controls.
+            if (_InputPanel != null) DoResize();
         }
 
         private void MainForm_FormClosing(object sender, FormClosingEventArgs e)

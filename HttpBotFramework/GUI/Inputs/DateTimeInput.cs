@@ -1,0 +1,53 @@
+using System;
+using System.Globalization;
+using System.Windows.Forms;
+
+namespace HttpBotFramework.GUI.Inputs
+{
+    /// <summary>
+    /// A date or time typed in the given format, e.g. "HH:mm". Parts the format lacks read as
+    /// today's date.
+    /// </summary>
+    public class DateTimeInput : Base
+    {
+        private System.Windows.Forms.TextBox _TextBox = new System.Windows.Forms.TextBox();
+        private string _Format;
+
+        public DateTimeInput(string name, string title, string format) : base(name, title)
+        {
+            _Format = format;
+        }
+
+        /// <summary>
+        /// Get expects the format, so validate first.
+        /// </summary>
+        public DateTime Value
+        {
+            get { return DateTime.ParseExact(_TextBox.Text.Trim(), _Format, CultureInfo.InvariantCulture); }
+            set { _TextBox.Text = value.ToString(_Format, CultureInfo.InvariantCulture); }
+        }
+
+        protected override void PutInputFieldControls(Panel inputFieldPanel)
+        {
+            inputFieldPanel.Controls.Add(_TextBox);
+        }
+
+        protected override void RelayoutInputFieldControls(int maxWidth)
+        {
+            _TextBox.Left = _TextBox.Top = 0;
+            _TextBox.Width = Math.Min(100, maxWidth);
+        }
+
+        public override void SetEnabled(bool enabled)
+        {
+            _TextBox.Enabled = enabled;
+        }
+
+        public override void ValidateInput()
+        {
+            DateTime t;
+            if (!DateTime.TryParseExact(_TextBox.Text.Trim(), _Format, CultureInfo.InvariantCulture, DateTimeStyles.None, out t))
+                throw new Exception(DisplayName + " must be in the format of " + _Format);
+        }
+    }
+}
