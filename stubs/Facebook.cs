@@ -183,13 +183,14 @@ public partial class Facebook {
         if (r.GroupsInCommon > 0) lines.Add(Count(r.GroupsInCommon.Value, "Group") + " in Common" + (r.OtherGroups != null ? " · " + Count(r.OtherGroups.Value, "Other Group") : ""));
         else if (r.OtherGroups != null) lines.Add(Count(r.OtherGroups.Value, "Group"));
         lines.AddRange(r.Info);
+        var invited = r.InviterId == null ? "" : $"<li>Invited by <a href=\"https://www.facebook.com/profile.php?id={H(r.InviterId)}\">{H(Data.User(r.InviterId)?.Name ?? r.InviterId)}</a></li>";
         var time = DateTimeOffset.FromUnixTimeSeconds(r.Time);
         var answers = r.Answers.Count == 0 ? "" : "<div class=\"_4wsr\"><ul class=\"uiList\">"
             + string.Concat(r.Answers.Select(a => $"<li><div>{H(a.Question)}</div><text>{H(a.Answer)}</text></li>")) + "</ul></div>";
         return $"""
             <li data-testid="{H(r.UserId)}"><div class="_42ef"><div><div><a class="avatar" href="{profile}"></a></div><div><a href="{profile}">{H(name)}</a></div></div></div>
             <abbr class="livetimestamp" data-utime="{r.Time}" title="{time:yyyy-MM-dd HH:mm}">{time.ToString("MMMM d, yyyy", CultureInfo.InvariantCulture)}</abbr>
-            <div class="_z_4"><ul>{string.Concat(lines.Select(l => "<li>" + H(l) + "</li>"))}</ul></div>
+            <div class="_z_4"><ul>{string.Concat(lines.Select(l => "<li>" + H(l) + "</li>"))}{invited}</ul></div>
             {answers}
             <button type="button" data-testid="approve_pending_member" onclick="act(this, 'approve')">Approve</button> <button type="button" name="decline" onclick="act(this, 'decline')">Decline</button></li>
             """;

@@ -1,7 +1,7 @@
 // Stands in for Facebook's basic layout (mbasic.facebook.com), as HttpBotFramework reads it over
-// HTTP and Utilities.Facebook reads it in Chromium: group feeds, a post's page with its comments,
-// a comment's replies with the reply form (mentions written "@[numeric id:name]" show as links),
-// profiles and events. Same addresses and state as Facebook.cs; the Host header picks the layout.
+// HTTP and Utilities.Facebook reads it in Chromium: group and page feeds, a post's page with its
+// comments, a comment's replies with the reply form (mentions written "@[numeric id:name]" show as
+// links), profiles and events. Same addresses and state as Facebook.cs; the Host header picks the layout.
 using System.Globalization;
 using System.Text;
 using System.Text.Json;
@@ -62,13 +62,7 @@ public partial class Facebook {
                 var chronological = sorting_setting == "CHRONOLOGICAL";
                 var posts = Data.Posts.Where(p => Data.Group(p.GroupId) == group).OrderByDescending(p => chronological ? p.Time : p.LastActivity).ToList();
                 var start = Math.Max(0, cursor ?? 0);
-                var articles = posts.Skip(start).Take(BasicPageSize).Select(p => $"""
-                    <div role="article" data-ft="{H(JsonSerializer.Serialize(new { top_level_post_id = p.Id }))}">
-                    <header><h3>{UserLink(p.AuthorId)}</h3></header>
-                    <div><p>{Render(p.Text)}</p></div>
-                    <footer><abbr>{BasicTime(p.Time)}</abbr> · <a href="/groups/{H(group.Id)}/permalink/{H(p.Id)}/">Full Story</a></footer>
-                    </div>
-                    """);
+                var articles = posts.Skip(start).Take(BasicPageSize).Select(p => BasicArticle(p, $"/groups/{H(group.Id)}/permalink/{H(p.Id)}/"));
                 var more = start + BasicPageSize >= posts.Count ? ""
                     : $"<div><a href=\"/groups/{H(group.Id)}/?sorting_setting={H(sorting_setting ?? "RECENT_ACTIVITY")}&amp;cursor={start + BasicPageSize}\"><span>See More Posts</span></a></div>";
                 return BasicPage(group.Name, $"""
@@ -78,34 +72,33 @@ public partial class Facebook {
             }
         });
 
-        // A post with a window of its comments; p is where the window ends (all comments when
-        // missing), "see_prev_" goes to the comments before it and "see_next_" to those after.
         basic.MapGet("/groups/{id}/permalink/{postId}", (string id, string postId, int? p) => {
             lock (Data) {
                 var post = Data.Post(postId);
                 if (post == null || Data.Group(id) == null || Data.Group(post.GroupId) != Data.Group(id)) return BasicNotFound();
-                var comments = post.Comments.OrderBy(cm => cm.Time).ToList();
-                var (start, end) = Window(comments.Count, p);
-                var self = $"/groups/{H(id)}/permalink/{H(post.Id)}/";
-                var previous = start == 0 ? "" : $"<div id=\"see_prev_{H(post.Id)}\"><a href=\"{self}?p={start}\">View previous comments…</a></div>";
-                var next = end == comments.Count ? "" : $"<div id=\"see_next_{H(post.Id)}\"><a href=\"{self}?p={Math.Min(comments.Count, end + BasicPageSize)}\">View more comments…</a></div>";
-                var ev = post.EventId == null ? null : Data.Events.Find(e => e.Id == post.EventId);
-                var attachment = ev == null ? "" : $"<div><a href=\"/events/{H(ev.Id)}/\">{H(ev.Name)}</a></div>";
-                var blocks = comments.Skip(start).Take(end - start).Select(cm => {
-                    var ctoken = H(post.Id + "_" + cm.Id);
-                    var replies = cm.Replies.Count == 0 ? "" : $"<div><div><div><a href=\"/comment/replies/?ctoken={ctoken}\">{cm.Replies.Count} {(cm.Replies.Count == 1 ? "reply" : "replies")}</a></div></div></div>";
-                    return $"<div id=\"{H(cm.Id)}\"><div><h3>{UserLink(cm.AuthorId)}</h3><div>{Render(cm.Text)}</div><div><abbr>{BasicTime(cm.Time)}</abbr></div>"
-                        + $"<div><a href=\"/comment/replies/?ctoken={ctoken}\">Reply</a></div>{replies}</div></div>";
-                });
-                return BasicPage(Data.User(post.AuthorId)?.Name ?? "Post", $"""
-                    <div id="m_story_permalink_view">
-                    <div><div data-ft="{H(JsonSerializer.Serialize(new { top_level_post_id = post.Id }))}">
-                    <div><div><table><tbody><tr><td><h3>{UserLink(post.AuthorId)}</h3></td></tr></tbody></table></div><div>{Render(post.Text)}</div>{attachment}</div>
-                    <div><abbr>{BasicTime(post.Time)}</abbr></div>
-                    </div></div>
-                    <div id="ufi_{H(post.Id)}"><div>{previous}{string.Concat(blocks)}{next}</div></div>
-                    </div>
-                    """);
+                return BasicPost(post, $"/groups/{H(id)}/permalink/{H(post.Id)}/", p);
+            }
+        });
+
+        // A page's posts, newest first, with "See More Stories" to the next ones.
+        basic.MapGet("/{id}", (string id, int? cursor) => {
+            lock (Data) {
+                var page = Data.Page(id);
+                if (page == null) return BasicNotFound();
+                var posts = Data.Posts.Where(p => Data.Page(p.PageId ?? "") == page).OrderByDescending(p => p.Time).ToList();
+                var start = Math.Max(0, cursor ?? 0);
+                var articles = posts.Skip(start).Take(BasicPageSize).Select(p => BasicArticle(p, $"/{H(page.Id)}/posts/{H(p.Id)}/"));
+                var more = start + BasicPageSize >= posts.Count ? ""
+                    : $"<div><a href=\"/{H(page.Id)}?cursor={start + BasicPageSize}\"><span>See More Stories</span></a></div>";
+                return BasicPage(page.Name, $"<div><h1>{H(page.Name)}</h1></div><div id=\"recent\">{string.Concat(articles)}</div>{more}");
+            }
+        });
+
+        basic.MapGet("/{id}/posts/{postId}", (string id, string postId, int? p) => {
+            lock (Data) {
+                var post = Data.Post(postId);
+                if (post == null || Data.Page(id) == null || Data.Page(post.PageId ?? "") != Data.Page(id)) return BasicNotFound();
+                return BasicPost(post, $"/{H(id)}/posts/{H(post.Id)}/", p);
             }
         });
 
@@ -160,10 +153,46 @@ public partial class Facebook {
         });
     }
 
-    /// <summary>The last page-size items before end (all items when end is missing).</summary>
+    /// <summary>
+    /// A post with a window of its comments; p is where the window ends (all comments when
+    /// missing), "see_prev_" goes to the comments before it and "see_next_" to those after.
+    /// </summary>
+    static IResult BasicPost(Post post, string self, int? p) {
+        var comments = post.Comments.OrderBy(cm => cm.Time).ToList();
+        var (start, end) = Window(comments.Count, p);
+        var previous = start == 0 ? "" : $"<div id=\"see_prev_{H(post.Id)}\"><a href=\"{self}?p={start}\">View previous comments…</a></div>";
+        var next = end == comments.Count ? "" : $"<div id=\"see_next_{H(post.Id)}\"><a href=\"{self}?p={end + BasicPageSize}\">View more comments…</a></div>";
+        var ev = post.EventId == null ? null : Data.Events.Find(e => e.Id == post.EventId);
+        var attachment = ev == null ? "" : $"<div><a href=\"/events/{H(ev.Id)}/\">{H(ev.Name)}</a></div>";
+        var blocks = comments.Skip(start).Take(end - start).Select(cm => {
+            var ctoken = H(post.Id + "_" + cm.Id);
+            var replies = cm.Replies.Count == 0 ? "" : $"<div><div><div><a href=\"/comment/replies/?ctoken={ctoken}\">{cm.Replies.Count} {(cm.Replies.Count == 1 ? "reply" : "replies")}</a></div></div></div>";
+            return $"<div id=\"{H(cm.Id)}\"><div><h3>{UserLink(cm.AuthorId)}</h3><div>{Render(cm.Text)}</div><div><abbr>{BasicTime(cm.Time)}</abbr></div>"
+                + $"<div><a href=\"/comment/replies/?ctoken={ctoken}\">Reply</a></div>{replies}</div></div>";
+        });
+        return BasicPage(Data.User(post.AuthorId)?.Name ?? "Post", $"""
+            <div id="m_story_permalink_view">
+            <div><div data-ft="{H(JsonSerializer.Serialize(new { top_level_post_id = post.Id }))}">
+            <div><div><table><tbody><tr><td><h3>{UserLink(post.AuthorId)}</h3></td></tr></tbody></table></div><div>{Render(post.Text)}</div>{attachment}</div>
+            <div><abbr>{BasicTime(post.Time)}</abbr></div>
+            </div></div>
+            <div id="ufi_{H(post.Id)}"><div>{previous}{string.Concat(blocks)}{next}</div></div>
+            </div>
+            """);
+    }
+
+    static string BasicArticle(Post p, string permalink) => $"""
+        <div role="article" data-ft="{H(JsonSerializer.Serialize(new { top_level_post_id = p.Id }))}">
+        <header><h3>{UserLink(p.AuthorId)}</h3></header>
+        <div><p>{Render(p.Text)}</p></div>
+        <footer><abbr>{BasicTime(p.Time)}</abbr> · <a href="{permalink}">Full Story</a></footer>
+        </div>
+        """;
+
+    /// <summary>The page-size items before end, of those there are (the last ones when end is missing).</summary>
     static (int Start, int End) Window(int count, int? end) {
         var e = Math.Clamp(end ?? count, 0, count);
-        return (Math.Max(0, e - BasicPageSize), e);
+        return (Math.Clamp((end ?? count) - BasicPageSize, 0, e), e);
     }
 
     /// <summary>ctoken is "{post id}_{comment id}".</summary>
@@ -176,7 +205,9 @@ public partial class Facebook {
     static string ReplyBlock(Comment r) =>
         $"<div id=\"{H(r.Id)}\"><div><h3>{UserLink(r.AuthorId)}</h3><div>{Render(r.Text)}</div><div><abbr>{BasicTime(r.Time)}</abbr></div></div></div>";
 
-    static string UserLink(string id) => $"<a href=\"/profile.php?id={H(id)}\">{H(Data.User(id)?.Name ?? id)}</a>";
+    /// <summary>A link to the user, or to the page when the id is a page's.</summary>
+    static string UserLink(string id) => Data.Page(id) is { } page ? $"<a href=\"/{H(page.Id)}\">{H(page.Name)}</a>"
+        : $"<a href=\"/profile.php?id={H(id)}\">{H(Data.User(id)?.Name ?? id)}</a>";
 
     /// <summary>The text with each "@[numeric id:name]" shown as a link to that user or group.</summary>
     static string Render(string text) => Regex.Replace(H(text), @"@\[([0-9]+):([^\]]*)\]", m => {

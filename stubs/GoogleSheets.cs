@@ -58,12 +58,13 @@ public static class GoogleSheets {
         });
 
         values.MapPost("/{range}:append", async (string id, string range, HttpRequest request) => {
-            var (c1, _, _, _) = ParseRange(range);
+            var (c1, r1, _, _) = ParseRange(range);
             var body = await request.ReadFromJsonAsync<ValueRange>();
             string? updated;
             lock (_Lock) {
                 var rows = Load(id);
-                var start = rows.FindLastIndex(row => row.Any(cell => cell != "")) + 2;
+                // After the table's last row, and not above the range.
+                var start = Math.Max(r1, rows.FindLastIndex(row => row.Any(cell => cell != "")) + 2);
                 updated = Write(rows, start, c1, body?.Values ?? []);
                 Save(id, rows);
             }

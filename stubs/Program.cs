@@ -13,8 +13,11 @@ var app = builder.Build();
 
 Facebook.Map(app, app.Configuration["facebook-data"]);
 Facebook.MapBasic(app);
+Facebook.MapMobile(app);
+Facebook.MapDesktop(app);
 GoogleSheets.Map(app, app.Configuration["data"] ?? "stubs/data");
 License.Map(app);
+Smtp.Map(app, app.Configuration["data"] ?? "stubs/data");
 
 app.Run();
 

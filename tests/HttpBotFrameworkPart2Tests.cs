@@ -209,6 +209,10 @@ namespace Tests
         [Fact]
         public async Task ProfileAddedByLoginOpensASessionThatReadsAGroup()
         {
+            StandIns.LoadFacebook(new {
+                users = new object[] { new { id = "100001", name = "Alice", email = "alice@example.com", password = "secret" }, new { id = "100002", name = "Bob" } },
+                groups = new[] { new { id = "cookingclub", name = "Cooking Club", members = new[] { "100001" }, requests = new[] { new { userId = "100002", time = 1700000000 } } } }
+            });
             using (new TempDirectory())
             {
                 await Profiles.AddByLoginAsync("test alice", "alice@example.com", "secret");
@@ -231,7 +235,7 @@ namespace Tests
                     engine.Start(config);
                     await engine.StopAsync();
                     Assert.Empty(engine.Errors);
-                    Assert.Equal(new[] { "Cooking Club", "3" }, engine.Statuses.ToArray());
+                    Assert.Equal(new[] { "Cooking Club", "1" }, engine.Statuses.ToArray());
                 }
                 finally
                 {

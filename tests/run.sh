@@ -4,7 +4,7 @@
 set -uo pipefail
 cd "$(dirname "$0")/.."
 export MONO_IOMAP=all
-dotnet build Tools.slnx -v q -nologo || exit 1
+dotnet build Tools.slnx -v q -nologo -nodeReuse:false || exit 1
 bash stubs/start.sh || exit 1
 out=$(mktemp -d)
 xvfb-run -a -s "-screen 0 1280x1024x24" mono ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe \

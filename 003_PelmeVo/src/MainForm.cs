@@ -11,7 +11,7 @@ namespace PelmeVo
     /// Settings form for the engine; each input is copied to and from the shared Configuration on
     /// load and save.
     /// </summary>
-    public class MainForm : HttpBotFramework.GUI.MainFormWithCombinedProfile<PelmeVo.Engine, TalnoVelCore.Configuration>
+    public class MainForm : HttpBotFramework.GUI.MainFormWithCombinedProfile<PelmeVo.Engine, PelmeVo.Configuration>
     {
         private TextBox _licenseKey;
         private MultipleUrlInput _GroupUrlsInput;

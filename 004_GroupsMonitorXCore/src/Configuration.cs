@@ -42,6 +42,6 @@ namespace GroupsMonitorXCore
             set { WriteString("GmailPassword", passwordEncryptor.Encrypt(value)); }
         }
 
-        PasswordEncryptor passwordEncryptor = new PasswordEncryptor("YOUR_ENCRYPTION_KEY");
+        PasswordEncryptor passwordEncryptor = new PasswordEncryptor();
     }
 }

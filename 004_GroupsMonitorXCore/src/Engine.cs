@@ -7,7 +7,6 @@
  * recipient. Rows are buffered in the sheet's write cache and flushed every two minutes, and
  * AfterRoundAsync flushes whatever is left.
  */
-using HttpBotFramework;
 using HttpBotFramework.Engine;
 using HttpBotFramework.FacebookModels;
 using System;
@@ -17,7 +16,6 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Utilities;
-using Utilities.System;
 
 namespace GroupsMonitorXCore
 {
@@ -173,12 +171,12 @@ namespace GroupsMonitorXCore
             // Only one word and one recipient go into the row. HashSet enumeration order isn't
             // guaranteed, so the word written is not necessarily the first one matched.
             _GoogleSheet.AppendToWriteCache(
-                SearchTime: await post.GetTimeUTCAsync(),
-                MatchedWord: matchedWordsForSavingGoogleSheet.Count > 0 ? matchedWordsForSavingGoogleSheet.ToArray()[0] : "",
-                Name: await postAuthor.GetNameAsync(),
-                Content: await post.GetContentAsync(),
-                PostUrl: post.Url,
-                EmailAddress: matchedWordsToSendingEmail.Count > 0 ? matchedWordsToSendingEmail.Keys.ToArray()[0] : ""
+                dateOfPost: await post.GetTimeUTCAsync(),
+                word: matchedWordsForSavingGoogleSheet.Count > 0 ? matchedWordsForSavingGoogleSheet.ToArray()[0] : "",
+                author: await postAuthor.GetNameAsync(),
+                content: await post.GetContentAsync(),
+                url: post.Url,
+                email: matchedWordsToSendingEmail.Count > 0 ? matchedWordsToSendingEmail.Keys.ToArray()[0] : ""
                 );
 
             _AppendGoogleSheetCacheCount++;
@@ -210,7 +208,7 @@ namespace GroupsMonitorXCore
             return found;
         }
 
-        private async Task SendNotificationAsync(Group group, Post post, string email, string[] matchedWords)
+        private async Task SendNotificationAsync(HttpBotFramework.FacebookModels.Group group, Post post, string email, string[] matchedWords)
         {
             // Missing sender credentials skip only the e-mail; the row is already cached and
             // ProcessPostAsync still returns true.
@@ -234,9 +232,9 @@ namespace GroupsMonitorXCore
             try
             {
                 Gmail.Send(
-                    sendFrom: Option.SenderGmail,
-                    sendFromPassword: Option.SenderGmailPassword,
-                    sendTo: email,
+                    sender_email: Option.SenderGmail,
+                    sender_app_password: Option.SenderGmailPassword,
+                    recipient_email: email,
                     subject: "GroupsMonitorX: found a post for words " + string.Join(", ", matchedWords),
                     body: string.Join("\n", new string[]
                     {

@@ -11,7 +11,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Utilities;
-using HttpBotFramework;
 using HttpBotFramework.GUI;
 using HttpBotFramework.GUI.Inputs;
 

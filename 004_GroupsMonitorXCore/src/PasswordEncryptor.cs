@@ -55,6 +55,7 @@ namespace GroupsMonitorXCore
 
         public string Decrypt(string cipherText)
         {
+            if (cipherText == "") return "";
             using (var aesAlg = Aes.Create())
             {
                 aesAlg.Key = Encoding.ASCII.GetBytes(encryptionKey);

@@ -88,9 +88,9 @@ namespace ReplyAllCommentXCore
         /// <summary>
         /// The array order is the on-screen order, with the profile input first.
         /// </summary>
-        protected override Inputs.Base[] CreateInputGroupsAboveStartButton()
+        protected override Base[] CreateInputGroupsAboveStartButton()
         {
-            return new Inputs.Base[]
+            return new Base[]
             {
                 GetProfileInput(),
                 _LicenseKey,

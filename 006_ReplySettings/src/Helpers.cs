@@ -11,6 +11,7 @@ using HttpBotFramework.FacebookModels;
 using HttpBotFramework.GUI;
 using HttpBotFramework.GUI.Inputs;
 using HttpBotFramework.Utilities;
+using Utilities;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -432,10 +433,10 @@ namespace ReplySettings
                     continue;
                 }
                 // The words field is split on commas and trimmed, and empty pieces are dropped;
-                // for cat, "dog" this gives loose cat and exact dog, with the double quotes
-                // removed.
+                // for cat, "dog" (or 'dog', as Export writes it) this gives loose cat and exact
+                // dog, with the quotes removed.
                 var words = line[0].Split(',').Select(w => w.Trim()).Where(w => w.Length > 0).Select(w => 
-                    w.StartsWith("\"") && w.EndsWith("\"")?
+                    (w.StartsWith("\"") && w.EndsWith("\"") || w.StartsWith("'") && w.EndsWith("'"))?
                     new WordInfo() { ExactMatch = true, Text = w.Substring(1, w.Length - 2)}
                     : new WordInfo() { ExactMatch = false, Text = w }
                     ).ToArray();

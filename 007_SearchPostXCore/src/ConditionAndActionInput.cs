@@ -10,6 +10,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
 using HttpBotFramework.GUI.Inputs;
+using GroupsMonitorXCore;
 
 namespace SearchPostXCore
 {

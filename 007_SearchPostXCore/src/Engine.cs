@@ -13,7 +13,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Utilities.GoogleSheet;
-using Utilities.GoogleSheet.Columns;
 
 namespace SearchPostXCore
 {

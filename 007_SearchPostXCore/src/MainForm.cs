@@ -9,7 +9,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 
-using HttpBotFramework;
 using HttpBotFramework.FacebookModels;
 using HttpBotFramework.GUI.Inputs;
 using HttpBotFramework.GUI;

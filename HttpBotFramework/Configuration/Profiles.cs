@@ -1,10 +1,8 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Reflection;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 using HttpBotFramework.FacebookModels;
@@ -64,28 +62,13 @@ namespace HttpBotFramework.Configuration
         }
 
         /// <summary>
-        /// CookieContainer of .NET Framework 4.8 has no public way to list all its cookies, so the
-        /// domain table is read: each domain maps to a list of path -> CookieCollection.
+        /// The session keeps its cookies on the .facebook.com domain, so those of
+        /// https://www.facebook.com/ are all of them.
         /// </summary>
         private static void Save(string name, CookieContainer cookies)
         {
-            var list = new List<StoredCookie>();
-            var domainTable = (Hashtable)typeof(CookieContainer).GetField("m_domainTable", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(cookies);
-            lock (domainTable.SyncRoot)
-            {
-                foreach (var pathList in domainTable.Values)
-                {
-                    var paths = (SortedList)pathList.GetType().GetField("m_list", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(pathList);
-                    foreach (CookieCollection collection in paths.Values)
-                    {
-                        foreach (Cookie cookie in collection)
-                        {
-                            if (cookie.Expired) continue;
-                            list.Add(new StoredCookie() { Name = cookie.Name, Value = cookie.Value, Domain = cookie.Domain, Path = cookie.Path });
-                        }
-                    }
-                }
-            }
+            var list = cookies.GetCookies(new Uri("https://www.facebook.com/")).Cast<Cookie>()
+                .Select(cookie => new StoredCookie() { Name = cookie.Name, Value = cookie.Value, Domain = cookie.Domain, Path = cookie.Path }).ToList();
             Directory.CreateDirectory(FolderPath);
             File.WriteAllText(FilePath(name), JsonConvert.SerializeObject(list, Formatting.Indented));
         }

@@ -110,9 +110,15 @@ namespace Utilities.Browser
                 "return r.top >= 0 && r.left >= 0 && r.bottom <= window.innerHeight && r.right <= window.innerWidth;", element.WebElement);
         }
 
+        /// <summary>
+        /// Scrolls the nearest scrolling box that holds element (itself if it scrolls, else the page)
+        /// by dy pixels.
+        /// </summary>
         public void ScrollElementY(BrowserElement element, int dy)
         {
-            ExecuteJavascript("arguments[0].scrollTop += arguments[1];", element.WebElement, dy);
+            ExecuteJavascript("var e = arguments[0];" +
+                "while (e && !(e.scrollHeight > e.clientHeight && /auto|scroll/.test(getComputedStyle(e).overflowY))) e = e.parentElement;" +
+                "(e || document.scrollingElement).scrollTop += arguments[1];", element.WebElement, dy);
         }
 
         public void ScrollToBottom()

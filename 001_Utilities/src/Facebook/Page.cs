@@ -32,7 +32,7 @@ namespace Utilities.Facebook
         private void ReadNextPageUrl(Browser.Browser browser)
         {
             // Three link labels are tried in order. If none is found, the next URL is null and
-            // LoadPosts does not navigate on its next call.
+            // LoadPosts returns null on its next call.
             var seeMore = browser.FindElement("//span[text()='See More Posts']", null)?.FindElement("..", null);
             if (seeMore == null)
             {
@@ -59,6 +59,7 @@ namespace Utilities.Facebook
 
         public Post[] LoadPosts(Browser.Browser browser)
         {
+            if (string.IsNullOrEmpty(_NextPageUrl)) return null;
             if (!string.IsNullOrEmpty(_NextPageUrl) && browser.Url != _NextPageUrl) browser.GoTo(_NextPageUrl);
 
             // The next link is taken from the current page before its posts are read, so the

@@ -12,6 +12,7 @@ namespace Utilities.Facebook
     public class Post
     {
         protected string _NextCommentPageUrl = null;
+        private string _ForwardCommentPageUrl = null;
         private bool _BackwardLoadComment = true;
 
         public Post(string url)
@@ -29,6 +30,7 @@ namespace Utilities.Facebook
             ReadAuthor(browser);
             ReadMessage(browser);
             ReadTime(browser);
+            _ForwardCommentPageUrl = browser.FindElement("//div[starts-with(@id, 'see_next_')]/a", null)?.GetAttribute("href");
             // Setting the cursor to the post's own page makes the first LoadComments call read the
             // comments already shown there.
             _NextCommentPageUrl = url;
@@ -83,8 +85,8 @@ namespace Utilities.Facebook
         }
 
         /// <summary>
-        /// Pages backward through see_prev_ links first. When none remain, it returns to the post
-        /// page and pages forward through see_next_ links. The last page's comments are still
+        /// Pages backward through see_prev_ links first. When none remain, it pages forward from
+        /// the see_next_ link of the post page, which Load read. The last page's comments are still
         /// returned, and the call after that returns null.
         /// </summary>
         public virtual Comment[] LoadComments(Browser.Browser browser)
@@ -105,16 +107,12 @@ namespace Utilities.Facebook
                 _NextCommentPageUrl = browser.FindElement("//div[starts-with(@id, 'see_prev_')]/a", null)?.GetAttribute("href");
                 if (string.IsNullOrEmpty(_NextCommentPageUrl))
                 {
-                    // Forward links are read from the post's first page, so the browser returns
-                    // there when backward paging runs out.
-                    if (browser.Url != UrlHelper.GetUrlOfBasicView(Url))
-                    {
-                        browser.GoTo(UrlHelper.GetUrlOfBasicView(Url));
-                    }
+                    // The comments of this, the earliest page, are still read below.
+                    _NextCommentPageUrl = _ForwardCommentPageUrl;
                     _BackwardLoadComment = false;
                 }
             }
-            if (!_BackwardLoadComment)
+            else
             {
                 _NextCommentPageUrl = browser.FindElement("//div[starts-with(@id, 'see_next_')]/a", null)?.GetAttribute("href");
             }

@@ -18,7 +18,7 @@ namespace Utilities.GoogleSheet
 
         public string[] ReadAll()
         {
-            var rows = _SpreadSheet.ReadRange<string>("A:A") ?? new string[0][];
+            var rows = _SpreadSheet.ReadRange<string>("A:A");
             return rows.Where(r => r.Length > 0 && !string.IsNullOrEmpty(r[0])).Select(r => r[0]).ToArray();
         }
     }

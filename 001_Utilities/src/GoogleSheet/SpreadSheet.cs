@@ -38,13 +38,13 @@ namespace Utilities.GoogleSheet
         }
 
         /// <summary>
-        /// Rows as the API gives them: trailing empty cells and rows are left out, and an empty
-        /// range gives null.
+        /// Rows as the API gives them: trailing empty cells and rows are left out, so an empty
+        /// range gives no rows.
         /// </summary>
         public T[][] ReadRange<T>(string a1Range)
         {
-            var values = Send(HttpMethod.Get, a1Range, null)["values"] as JArray;
-            return values?.Select(row => row.Select(cell => (T)Convert.ChangeType((string)cell, typeof(T))).ToArray()).ToArray();
+            var values = Send(HttpMethod.Get, a1Range, null)["values"] as JArray ?? new JArray();
+            return values.Select(row => row.Select(cell => (T)Convert.ChangeType((string)cell, typeof(T))).ToArray()).ToArray();
         }
 
         public void AppendRange(string a1Range, string[][] rows)

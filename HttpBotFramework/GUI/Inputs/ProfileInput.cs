@@ -37,6 +37,8 @@ namespace HttpBotFramework.GUI.Inputs
             {
                 _ListBox.Items.Add(name, selectedNames.Contains(name));
             }
+            // Mono draws the ticks of added items only when the list is painted again.
+            _ListBox.Invalidate();
         }
 
         /// <summary>

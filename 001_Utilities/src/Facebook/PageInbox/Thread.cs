@@ -16,7 +16,7 @@ namespace Utilities.Facebook.PageInbox
         private Inbox _Inbox;
 
 
-        private float? _timestamp = null;
+        private double? _timestamp = null;
         private string _UserName = null;
         private string _UserProfilePictureUrl = null;
         private string _UserProfileUrl = null;
@@ -34,7 +34,7 @@ namespace Utilities.Facebook.PageInbox
             var t = IsValid;
         }
 
-        public float Timestamp
+        public double Timestamp
         {
             get
             {
@@ -42,7 +42,7 @@ namespace Utilities.Facebook.PageInbox
                 {
                     var abbr = Header.FindElement(".//abbr[contains(@class, 'timestamp')]", null);
                     var s = abbr.GetAttribute("data-utime").Trim();
-                    _timestamp = float.Parse(s);
+                    _timestamp = double.Parse(s);
                 }
                 return _timestamp.Value;
             }
