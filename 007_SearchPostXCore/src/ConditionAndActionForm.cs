@@ -27,14 +27,13 @@ namespace SearchPostXCore
 			FormBorderStyle = FormBorderStyle.FixedDialog;
 			MaximizeBox = MinimizeBox = false;
 			StartPosition = FormStartPosition.CenterParent;
-			ClientSize = new System.Drawing.Size(380, 450);
 
 			int top = 15;
 			Func<System.Windows.Forms.Control, int, System.Windows.Forms.Control> add = (control, height) =>
 			{
 				control.Left = 15;
 				control.Top = top;
-				control.Width = ClientSize.Width - 30;
+				control.Width = 350;
 				control.Height = height;
 				Controls.Add(control);
 				top = control.Bottom + 5;
@@ -56,6 +55,7 @@ namespace SearchPostXCore
 			Controls.Add(saveButton);
 			Controls.Add(cancelButton);
 			CancelButton = cancelButton;
+			ClientSize = new System.Drawing.Size(380, saveButton.Bottom + 15);
 		}
 
 		public ConditionAndAction ConditionAndAction

@@ -1,3 +1,6 @@
+using System;
+using System.Windows.Forms;
+
 namespace HttpBotFramework.GUI.Inputs
 {
     /// <summary>
@@ -11,6 +14,29 @@ namespace HttpBotFramework.GUI.Inputs
 
         protected Base(string name, string title) : base(name, title)
         {
+        }
+
+        /// <summary>
+        /// The one control of an input made of a single field, laid out at the top left, as wide
+        /// as FieldWidth or the panel; inputs of several controls put and lay out their own.
+        /// </summary>
+        protected Control Field { get; set; }
+        protected int FieldWidth { get; set; } = int.MaxValue;
+
+        protected override void PutInputFieldControls(Panel inputFieldPanel)
+        {
+            inputFieldPanel.Controls.Add(Field);
+        }
+
+        protected override void RelayoutInputFieldControls(int maxWidth)
+        {
+            Field.Left = Field.Top = 0;
+            Field.Width = Math.Min(FieldWidth, maxWidth);
+        }
+
+        public override void SetEnabled(bool enabled)
+        {
+            Field.Enabled = enabled;
         }
 
         /// <summary>

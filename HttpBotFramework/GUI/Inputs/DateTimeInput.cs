@@ -16,6 +16,8 @@ namespace HttpBotFramework.GUI.Inputs
         public DateTimeInput(string name, string title, string format) : base(name, title)
         {
             _Format = format;
+            Field = _TextBox;
+            FieldWidth = 100;
         }
 
         /// <summary>
@@ -25,22 +27,6 @@ namespace HttpBotFramework.GUI.Inputs
         {
             get { return DateTime.ParseExact(_TextBox.Text.Trim(), _Format, CultureInfo.InvariantCulture); }
             set { _TextBox.Text = value.ToString(_Format, CultureInfo.InvariantCulture); }
-        }
-
-        protected override void PutInputFieldControls(Panel inputFieldPanel)
-        {
-            inputFieldPanel.Controls.Add(_TextBox);
-        }
-
-        protected override void RelayoutInputFieldControls(int maxWidth)
-        {
-            _TextBox.Left = _TextBox.Top = 0;
-            _TextBox.Width = Math.Min(100, maxWidth);
-        }
-
-        public override void SetEnabled(bool enabled)
-        {
-            _TextBox.Enabled = enabled;
         }
 
         public override void ValidateInput()

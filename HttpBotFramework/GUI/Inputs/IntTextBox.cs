@@ -16,28 +16,14 @@ namespace HttpBotFramework.GUI.Inputs
         {
             _Min = min;
             _Max = max;
+            Field = _TextBox;
+            FieldWidth = 100;
         }
 
         /// <summary>
         /// Get expects a number, so validate first.
         /// </summary>
         public int Value { get { return int.Parse(_TextBox.Text.Trim()); } set { _TextBox.Text = value.ToString(); } }
-
-        protected override void PutInputFieldControls(Panel inputFieldPanel)
-        {
-            inputFieldPanel.Controls.Add(_TextBox);
-        }
-
-        protected override void RelayoutInputFieldControls(int maxWidth)
-        {
-            _TextBox.Left = _TextBox.Top = 0;
-            _TextBox.Width = Math.Min(100, maxWidth);
-        }
-
-        public override void SetEnabled(bool enabled)
-        {
-            _TextBox.Enabled = enabled;
-        }
 
         /// <summary>
         /// The message names only the bounds given, as MainForm.ValidateIsInteger of Utilities does.

@@ -15,6 +15,7 @@ namespace HttpBotFramework.GUI.Inputs
         public MultipleUrlInput(string name, string title, bool canBeEmpty = false) : base(name, title)
         {
             _CanBeEmpty = canBeEmpty;
+            Field = _TextBox;
         }
 
         /// <summary>
@@ -32,22 +33,6 @@ namespace HttpBotFramework.GUI.Inputs
         {
             Uri uri;
             return Uri.TryCreate(text, UriKind.Absolute, out uri);
-        }
-
-        protected override void PutInputFieldControls(Panel inputFieldPanel)
-        {
-            inputFieldPanel.Controls.Add(_TextBox);
-        }
-
-        protected override void RelayoutInputFieldControls(int maxWidth)
-        {
-            _TextBox.Left = _TextBox.Top = 0;
-            _TextBox.Width = maxWidth;
-        }
-
-        public override void SetEnabled(bool enabled)
-        {
-            _TextBox.Enabled = enabled;
         }
 
         /// <summary>

@@ -22,6 +22,8 @@ namespace HttpBotFramework.GUI.Inputs
         {
             _Min = min;
             _Unit = unit;
+            Field = _TextBox;
+            FieldWidth = 100;
         }
 
         /// <summary>
@@ -38,22 +40,6 @@ namespace HttpBotFramework.GUI.Inputs
             {
                 _TextBox.Text = ((int)Math.Round(_Unit == Units.Hour ? value.TotalHours : value.TotalSeconds)).ToString();
             }
-        }
-
-        protected override void PutInputFieldControls(Panel inputFieldPanel)
-        {
-            inputFieldPanel.Controls.Add(_TextBox);
-        }
-
-        protected override void RelayoutInputFieldControls(int maxWidth)
-        {
-            _TextBox.Left = _TextBox.Top = 0;
-            _TextBox.Width = Math.Min(100, maxWidth);
-        }
-
-        public override void SetEnabled(bool enabled)
-        {
-            _TextBox.Enabled = enabled;
         }
 
         public override void ValidateInput()

@@ -12,25 +12,10 @@ namespace HttpBotFramework.GUI.Inputs
         {
             _TextBox = new System.Windows.Forms.TextBox() { ReadOnly = readOnly };
             _CanBeEmpty = canBeEmpty;
+            Field = _TextBox;
         }
 
         public string TextValue { get { return _TextBox.Text; } set { _TextBox.Text = value ?? ""; } }
-
-        protected override void PutInputFieldControls(Panel inputFieldPanel)
-        {
-            inputFieldPanel.Controls.Add(_TextBox);
-        }
-
-        protected override void RelayoutInputFieldControls(int maxWidth)
-        {
-            _TextBox.Left = _TextBox.Top = 0;
-            _TextBox.Width = maxWidth;
-        }
-
-        public override void SetEnabled(bool enabled)
-        {
-            _TextBox.Enabled = enabled;
-        }
 
         /// <summary>
         /// The trimmed text is written back. Only absolute URLs pass.
