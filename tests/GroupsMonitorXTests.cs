@@ -138,7 +138,7 @@ namespace Tests
                     Thread.Sleep(1000);
                     System.Windows.Forms.Application.DoEvents();
                     Assert.Equal(new[] { "Validating License...", "Failed: license key is not valid" }, statuses.Items.Cast<System.Windows.Forms.ListViewItem>().Select(i => i.SubItems[1].Text));
-                    Assert.Equal(0, ((System.Windows.Forms.ListView)form.Controls.Find("JobList", true).Single()).Items.Count);
+                    Assert.Empty(((System.Windows.Forms.ListView)form.Controls.Find("JobList", true).Single()).Items);
 
                     var stop = (Task)Call(form, typeof(MainForm), "OnStopAsync");
                     Pump(() => stop.IsCompleted);

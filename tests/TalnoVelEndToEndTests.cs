@@ -16,10 +16,10 @@ namespace Tests
     {
         static readonly string[] Header = { "Time", "Group", "User Id", "Name", "Profile", "Count", "Q1", "A1", "Q2", "A2", "Q3", "A3", "Request Time", "Friends", "Friends in Group", "Groups in Common", "Other Groups", "Lives in", "Inviter" };
 
-        static object Request(string userId, int friends = 10, string answer = "yes", bool cannotApprove = false, string inviterId = null, params string[] info)
+        static object Request(string userId, int friends = 10, string answer = "yes", bool cannotApprove = false, string inviterId = null, int inCommon = 3, params string[] info)
         {
             return new {
-                userId, inviterId, time = 1700000000, friendCount = friends, friendsInGroup = 2, groupsInCommon = 3, otherGroups = 4,
+                userId, inviterId, time = 1700000000, friendCount = friends, friendsInGroup = 2, groupsInCommon = inCommon, otherGroups = 4,
                 info, answers = answer == null ? new object[0] : new[] { new { question = "Why join?", answer } }, cannotApprove
             };
         }
@@ -92,7 +92,7 @@ namespace Tests
         public void RequestsOfBothGroupsGoToTheSheetAndOnlyTheApproveGroupIsApproved()
         {
             Load(Group("approve", Request("100002", friends: 1234, info: new[] { "Lives in Paris" }), Request("100003", cannotApprove: true)),
-                 Group("keep", Request("100004", inviterId: "100001"), Request("100005", answer: null, info: new[] { "Works at Acme" })));
+                 Group("keep", Request("100004", inviterId: "100001"), Request("100005", answer: null, inCommon: 0, info: new[] { "Works at Acme" })));
             var sheet = StandIns.NewSheet(Header);
             var options = NewOptions(sheet);
             options.GroupUrls = new[] { "https://www.facebook.com/groups/approve/" };
@@ -117,6 +117,8 @@ namespace Tests
             Assert.Equal(new[] { "1", "Why join?", "yes" }, bob.Skip(5).Take(3));
             // Request time, the four counts from the info lines, the "Lives in" column.
             Assert.Equal(new[] { "1234", "2", "3", "4", "Paris" }, bob.Skip(13).Take(5));
+            // "4 Groups" alone gives the other groups and leaves groups in common empty.
+            Assert.Equal(new[] { "10", "2", "", "4" }, rows.Single(r => r[2] == "100005").Skip(13).Take(4));
         }
 
         [Fact]

@@ -1,4 +1,6 @@
 using System;
+using System.IO;
+using System.Linq;
 using System.Reflection;
 using TalnoVelCore;
 using Xunit;
@@ -59,6 +61,41 @@ namespace Tests
                 SetInput(form, "_SleepInput", "Value", "2");
                 Assert.Null(Validate(form));
             }
+        }
+
+        static Request[] ReadBack(bool withDetailFields, params string[][] rows)
+        {
+            var id = SpreadSheetId(StandIns.NewSheet(rows));
+            var sheet = new GoogleSheet("Tests", id, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ClientSecret.json"), withDetailFields);
+            sheet.Open();
+            return sheet.ReadAll().OrderBy(r => r.RowNumberInSpreadSheet).ToArray();
+        }
+
+        static string SpreadSheetId(string url)
+        {
+            return Utilities.GoogleSheet.SpreadSheet.GetIdFromUrl(url);
+        }
+
+        [Fact]
+        public void SheetRowsAreReadBackWithAndWithoutDetailFields()
+        {
+            var detailed = ReadBack(true, new[] { "header" },
+                new[] { "2024-01-02 03:04:05", "Cooking", "100002", "Bob", "https://x/bob", "2", "Why?", "Food", "", "ignored" },
+                new[] { "", "Cooking", "" },
+                new[] { "", "Hiking", "100003", "Carol" });
+            // The row shorter than three cells is left out.
+            Assert.Equal(2, detailed.Length);
+            Assert.Equal(new DateTime(2024, 1, 2, 3, 4, 5), detailed[0].ScrapeTimeUTC);
+            Assert.Equal(new object[] { "Cooking", "100002", "Bob", "https://x/bob", 2, 2 },
+                new object[] { detailed[0].GroupName, detailed[0].UserId, detailed[0].UserName, detailed[0].UserProfileUrl, detailed[0].CountOfUserAppearanceInSpreadsheet, detailed[0].RowNumberInSpreadSheet });
+            Assert.Equal(new[] { "Why?", "Food" }, detailed[0].QuestionAndAnswersPair);
+            Assert.Equal(new object[] { DateTime.MinValue, "100003", "Carol", "", 0 },
+                new object[] { detailed[1].ScrapeTimeUTC, detailed[1].UserId, detailed[1].UserName, detailed[1].UserProfileUrl, detailed[1].CountOfUserAppearanceInSpreadsheet });
+
+            var plain = ReadBack(false, new[] { "header" }, new[] { "", "Cooking", "Bob", "https://x/bob", "Why?", "Food", "How?", "" }, new[] { "", "x" });
+            Assert.Single(plain);
+            Assert.Equal(new[] { "", "Bob", "https://x/bob" }, new[] { plain[0].UserId, plain[0].UserName, plain[0].UserProfileUrl });
+            Assert.Equal(new[] { "Why?", "Food", "How?", "" }, plain[0].QuestionAndAnswersPair);
         }
     }
 }
