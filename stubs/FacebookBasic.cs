@@ -50,6 +50,9 @@ public partial class Facebook {
 
     static long _LastId = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
 
+    static Comment NewComment(string authorId, string text) =>
+        new() { Id = Interlocked.Increment(ref _LastId).ToString(), AuthorId = authorId, Time = DateTimeOffset.UtcNow.ToUnixTimeSeconds(), Text = text };
+
     public static void MapBasic(WebApplication app) {
         var basic = app.MapGroup("").WithMetadata(new Ports([8443, 8080])).RequireHost(BasicHosts);
 
@@ -131,7 +134,7 @@ public partial class Facebook {
                 if (user == null) return Results.StatusCode(403);
                 if (post == null || comment == null) return BasicNotFound();
                 if (text.Trim().Length == 0) return Results.BadRequest();
-                comment.Replies.Add(new Comment { Id = Interlocked.Increment(ref _LastId).ToString(), AuthorId = user.Id, Time = DateTimeOffset.UtcNow.ToUnixTimeSeconds(), Text = text });
+                comment.Replies.Add(NewComment(user.Id, text));
                 return Results.Redirect($"/comment/replies/?ctoken={Uri.EscapeDataString(post.Id + "_" + comment.Id)}");
             }
         });

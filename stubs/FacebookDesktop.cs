@@ -107,24 +107,10 @@ public partial class Facebook {
             }
         });
 
-        // A new comment of the post, or with ctoken a new reply of that comment; answers its markup.
-        www.MapPost("/ajax/ufi/comment", async (HttpContext c, string? post, string? ctoken) => {
-            var form = await c.Request.ReadFormAsync();
-            var text = form["comment_text"].ToString();
-            lock (Data) {
-                var user = LoggedIn(c);
-                var (replyPost, comment) = ctoken == null ? (null, null) : FindComment(ctoken);
-                var p = ctoken == null ? Data.Post(post ?? "") : replyPost;
-                if (user == null) return Results.StatusCode(403);
-                if (p == null || (ctoken != null && comment == null)) return Results.NotFound();
-                if (text.Trim().Length == 0) return Results.BadRequest();
-                var page = Data.Page(p.PageId ?? "");
-                var added = new Comment { Id = Interlocked.Increment(ref _LastId).ToString(), AuthorId = page != null && page.Admins.Contains(user.Id) ? page.Id : user.Id,
-                    Time = DateTimeOffset.UtcNow.ToUnixTimeSeconds(), Text = text };
-                (comment?.Replies ?? p.Comments).Add(added);
-                return Results.Json(new { html = comment == null ? CommentItem(c, p, added) : DesktopReply(p, comment, added) });
-            }
-        });
+        // A page's admin writes as the page.
+        www.MapPost("/ajax/ufi/comment", (HttpContext c, string? post, string? ctoken) =>
+            AddCommentAsync(c, post, ctoken, (user, p) => Data.Page(p.PageId ?? "") is { } page && page.Admins.Contains(user.Id) ? page.Id : user.Id,
+                (p, comment, added) => comment == null ? CommentItem(c, p, added) : DesktopReply(p, comment, added)));
 
         www.MapPost("/ajax/ufi/delete", (HttpContext c, string ctoken) => {
             lock (Data) {

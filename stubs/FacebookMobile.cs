@@ -82,22 +82,28 @@ public partial class Facebook {
             }
         });
 
-        // A new comment of the post, or with ctoken a new reply of that comment; answers its markup.
-        mobile.MapPost("/ajax/comment", async (HttpContext c, string? post, string? ctoken) => {
-            var form = await c.Request.ReadFormAsync();
-            var text = form["comment_text"].ToString();
-            lock (Data) {
-                var user = LoggedIn(c);
-                var (replyPost, comment) = ctoken == null ? (null, null) : FindComment(ctoken);
-                var p = ctoken == null ? Data.Post(post ?? "") : replyPost;
-                if (user == null) return Results.StatusCode(403);
-                if (p == null || (ctoken != null && comment == null)) return Results.NotFound();
-                if (text.Trim().Length == 0) return Results.BadRequest();
-                var added = new Comment { Id = Interlocked.Increment(ref _LastId).ToString(), AuthorId = user.Id, Time = DateTimeOffset.UtcNow.ToUnixTimeSeconds(), Text = text };
-                (comment?.Replies ?? p.Comments).Add(added);
-                return Results.Json(new { html = comment == null ? MobileComment(c, p, added) : MobileReply(added) });
-            }
-        });
+        mobile.MapPost("/ajax/comment", (HttpContext c, string? post, string? ctoken) =>
+            AddCommentAsync(c, post, ctoken, (user, p) => user.Id, (p, comment, added) => comment == null ? MobileComment(c, p, added) : MobileReply(added)));
+    }
+
+    /// <summary>
+    /// A new comment of the post, or with ctoken a new reply of that comment, from the form's
+    /// comment_text, written by whom authorOf names; answers the markup render gives it.
+    /// </summary>
+    static async Task<IResult> AddCommentAsync(HttpContext c, string? post, string? ctoken, Func<User, Post, string> authorOf, Func<Post, Comment?, Comment, string> render) {
+        var form = await c.Request.ReadFormAsync();
+        var text = form["comment_text"].ToString();
+        lock (Data) {
+            var user = LoggedIn(c);
+            var (replyPost, comment) = ctoken == null ? (null, null) : FindComment(ctoken);
+            var p = ctoken == null ? Data.Post(post ?? "") : replyPost;
+            if (user == null) return Results.StatusCode(403);
+            if (p == null || (ctoken != null && comment == null)) return Results.NotFound();
+            if (text.Trim().Length == 0) return Results.BadRequest();
+            var added = NewComment(authorOf(user, p), text);
+            (comment?.Replies ?? p.Comments).Add(added);
+            return Results.Json(new { html = render(p, comment, added) });
+        }
     }
 
     static IResult MobileFeed(string title, string containerId, string path, List<(Post Post, string Url)> posts, int? cursor, bool ajax) {
