@@ -29,7 +29,7 @@ namespace Tests
         {
             var settings = (System.Configuration.ApplicationSettingsBase)typeof(Engine).Assembly.GetType("GroupsMonitorCore.Properties.Settings").GetProperty("Default").GetValue(null);
             settings["LicenseUrl"] = "http://127.0.0.1:8091/";
-            var texts = new[] { "Fresh pineapple today", "A pear and a plum", "pears only", "red fast car", "write to bob@localhost", "picnic time", "apple ##### hidden" };
+            var texts = new[] { "Fresh pineapple today", "A pear and a plum", "pears only", "red fast car", "write to bob@example.com.", "picnic time", "apple ##### hidden" };
             StandIns.LoadFacebook(new
             {
                 users = new[] { new { id = "100001", name = "Alice Smith", email = "alice@example.com", password = "secret" }, new { id = "100002", name = "Bob Jones", email = (string)null, password = (string)null } },
@@ -229,7 +229,7 @@ namespace Tests
 
                 Assert.Equal(new[] { true, true, false, true, true, true }, found);
                 var rows = Rows(config.GoogleSheetUrl).Skip(1).ToList();
-                Assert.Equal(new[] { "pineapple", "pear", "red", "bob@localhost", "Spring Picnic" }, rows.Select(r => r[1]));
+                Assert.Equal(new[] { "pineapple", "pear", "red", "bob@example.com", "Spring Picnic" }, rows.Select(r => r[1]));
                 Assert.Equal(DateTimeOffset.FromUnixTimeSeconds(T0 + 3600).UtcDateTime.ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss"), rows[0][0]);
             }
         }
@@ -312,6 +312,38 @@ namespace Tests
             Assert.Equal(new[] { "PEAR", "ann@shop" }, await match(MatchCondition.Operators.Or, new MatchEntity[] { plum, pear, new Email() }));
             Assert.Empty(await match(MatchCondition.Operators.Or, new MatchEntity[] { plum, new Word { Text = "pea", ExactMatch = true } }));
             Assert.Equal(8, (await match(MatchCondition.Operators.Or, new MatchEntity[] { new Word { Text = "*****", AlwaysMatch = true } })).Length);
+        }
+
+        [Fact]
+        public async Task QuotedPhraseMatchesAsWholeWordsAndAnAddressKeepsItsDomain()
+        {
+            var phrase = MatchConditionsSerializer.Deserialize("\"red car\"").Single();
+            Assert.Equal(new[] { "Red car" }, await phrase.MatchAsync(null, "Red car for sale", null));
+            Assert.Empty(await phrase.MatchAsync(null, "scarred carpet, red cars", null));
+            var address = new MatchCondition { Operator = MatchCondition.Operators.Or, Entities = new MatchEntity[] { new Email() } };
+            Assert.Equal(new[] { "seller@example.com", "ann@shop.org" }, await address.MatchAsync(null, "contact seller@example.com or ann@shop.org.", null));
+        }
+
+        [Fact]
+        public void DailyBreakLastsUntilTheWindowsEndOnAnyDayAndLeavesTheSettingsAlone()
+        {
+            using (new TempDirectory())
+            {
+                var log = new List<string>();
+                var config = NewConfig("apple");
+                var engine = Behind(config, log);
+                var earlier = DateTime.Now.AddDays(-2);
+                // A window within one day and one across midnight, saved two days ago, both end in 30 minutes.
+                foreach (var from in new[] { earlier.AddMinutes(-60), earlier.AddMinutes(31) })
+                {
+                    config.SleepDailyFrom = from;
+                    config.SleepDailyTo = earlier.AddMinutes(30);
+                    var pause = (Task)Call(engine, typeof(CoreEngine<Configuration>), "CheckPauseForDailyBreakAsync");
+                    Assert.Equal("entering daily break, sleeping for 30 minutes", log.Last());
+                    Assert.False(pause.IsCompleted);
+                    Assert.Equal(earlier.AddMinutes(30), config.SleepDailyTo);
+                }
+            }
         }
 
         [Fact]

@@ -309,9 +309,7 @@ namespace GroupsMonitorXCore
 					|| currentTime.TimeOfDay <= Option.SleepDailyTo.TimeOfDay)
 				{
 					// For a window that crosses midnight, such as 22:00–06:00, a match is any time
-					// from 22:00 or up to 06:00. The stored end is moved one day forward before
-					// the delay is computed.
-					Option.SleepDailyTo = Option.SleepDailyTo.AddDays(1);
+					// from 22:00 or up to 06:00.
 					await this.RunDailyBreak(currentTime);
 				}
 			}
@@ -319,8 +317,9 @@ namespace GroupsMonitorXCore
 
 		private async Task RunDailyBreak(DateTime currentTime)
 		{
-			// The delay is measured to SleepDailyTo including its date, not only its time of day.
-			var timeToResume = Option.SleepDailyTo - currentTime;
+			// The delay runs to the next time of day of SleepDailyTo; its stored date is not read.
+			var timeToResume = Option.SleepDailyTo.TimeOfDay - currentTime.TimeOfDay;
+			if (timeToResume < TimeSpan.Zero) timeToResume += TimeSpan.FromDays(1);
 			this.OnStatus($"entering daily break, sleeping for {timeToResume.TotalMinutes:0.} minutes");
 			await Task.Delay(timeToResume);
 		}

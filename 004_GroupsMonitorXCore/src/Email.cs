@@ -16,8 +16,9 @@ namespace GroupsMonitorXCore
     {
         public override async Task<string[]> FindFromContentAsync(Control control, string content, string urlOfEventInPostContent)
         {
-            // The at-sign test runs first, so only words that contain one are parsed.
-            var res = SplitIntoUniqueWords(content).Where(w => w.Contains('@') && Email.IsValidEmail(w)).ToArray();
+            // Words are split as for Word but not on '.', which only ends a sentence after an
+            // address. The at-sign test runs first, so only words that contain one are parsed.
+            var res = content.Split(" \t,!?:()\r\n\"'/".ToCharArray(), StringSplitOptions.RemoveEmptyEntries).Select(w => w.TrimEnd('.')).Distinct().Where(w => w.Contains('@') && Email.IsValidEmail(w)).ToArray();
             return res;
         }
 

@@ -442,9 +442,9 @@ namespace ReplySettings
                     ).ToArray();
                 var msg = line[1].Trim();
                 var url = line[2].Trim();
-                // Rows with no words or no message are skipped, so a default reply is never
-                // created by import.
-                if (words.Length == 0 || msg.Length == 0)
+                // Rows with no message are skipped, and so are rows with no words in a list that
+                // asks for search words; a list of default messages imports rows without words.
+                if (words.Length == 0 && _AskForSearchWord || msg.Length == 0)
                 {
                     continue;
                 }
