@@ -12,10 +12,12 @@ namespace GroupsMonitorXCore
     {
         public abstract Task<string[]> FindFromContentAsync(Control control, string content, string urlOfEventInPostContent);
 
+        protected const string WordSeparators = " \t.,!?:()\r\n\"'/";
+
         protected string[] SplitIntoUniqueWords(string text)
         {
             // Splitting is case-sensitive, so "Hi, hi! Hi" gives Hi and hi.
-            return text.Split(" \t.,!?:()\r\n\"'/".ToCharArray(), StringSplitOptions.RemoveEmptyEntries).Distinct().ToArray();
+            return text.Split(WordSeparators.ToCharArray(), StringSplitOptions.RemoveEmptyEntries).Distinct().ToArray();
         }
     }
 }
