@@ -195,6 +195,13 @@ namespace Tests
                 await Step(engine, "BeforeRoundAsync");
                 await Step(engine, "ProcessUrlAsync", control, config.GroupsSearchActions.Single());
                 Assert.Equal(new[] { Header }, Rows(config.GoogleSheetUrl));
+                // A write that fails keeps the rows for the next one.
+                var sheet = Field(engine, typeof(Engine), "_GoogleSheet");
+                var spreadsheet = sheet.GetType().GetField("_spreadsheet", BindingFlags.NonPublic | BindingFlags.Instance);
+                var working = spreadsheet.GetValue(sheet);
+                spreadsheet.SetValue(sheet, StandIns.OpenSheet("missing!"));
+                await Step(engine, "AfterRoundAsync");
+                spreadsheet.SetValue(sheet, working);
                 await Step(engine, "AfterRoundAsync");
 
                 // Two pages of three, newest first; 707 holds the marker and 701 is on page three.

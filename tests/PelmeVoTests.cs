@@ -158,6 +158,22 @@ namespace Tests
         }
 
         [Fact]
+        public void GroupStatusRowIsFoundPastARowWithoutUrlAndANewGroupGoesBelowTheLastRow()
+        {
+            var a = "https://www.facebook.com/groups/a/";
+            var sheetUrl = StandIns.NewSheet(new[] { "Name", "URL", "Posts", "Requests" }, new[] { "note" }, new[] { "Group a", a, "", "1" }, new[] { "Group a", a, "", "1" });
+            using (var dir = new TempDirectory())
+            {
+                NewConfig(dir, sheetUrl);
+                var status = Activator.CreateInstance(typeof(Engine).Assembly.GetType("PelmeVo.GroupStatusSpreadsheet"), sheetUrl);
+                foreach (var save in new[] { new[] { "a", "5" }, new[] { "b", "2" }, new[] { "b", "3" } })
+                    status.GetType().GetMethod("Save").Invoke(status, new object[] { "Group " + save[0], "https://www.facebook.com/groups/" + save[0] + "/", "", save[1] });
+                Assert.Equal(new[] { "note", "Group a," + a + ",,5", "Group a," + a + ",,1", "Group b,https://www.facebook.com/groups/b/,,3" },
+                    Rows(sheetUrl).Skip(1).Select(r => string.Join(",", r)));
+            }
+        }
+
+        [Fact]
         public void AnsweredOnlySkipsUnansweredRequestsYoungerThanTheWaitingHours()
         {
             Load(Group("approve", Request("100002"), Request("100003", answer: null, hoursAgo: 10), Request("100004", answer: null, hoursAgo: 50)));

@@ -228,14 +228,14 @@ namespace Tests
         }
 
         [Fact]
-        public void WithOneAddressAllowedTwoAddressesWarnAndAnEmptyListIsRefused()
+        public void WithOneAddressAllowedTwoAddressesAndAnEmptyListAreRefused()
         {
             var setting = new ConditionAndActionSettingInput(false);
             setting.GoogleSheetUrl = "https://docs.google.com/spreadsheets/d/results/edit";
             setting.Conditions = new[] { Condition("a", "x@example.com"), Condition("b", null), Condition("c", "x@example.com") };
             Assert.Empty(Answering(setting.ValidateInput));
             setting.Conditions = new[] { Condition("a", "x@example.com"), Condition("b", "y@example.com") };
-            Assert.Equal(new[] { "You are not allowed to send notification to multiple email addresses" }, Answering(setting.ValidateInput));
+            Assert.Equal("You are not allowed to send notification to multiple email addresses", Assert.Throws<Exception>(() => setting.ValidateInput()).Message);
 
             setting.Conditions = new ConditionAndAction[0];
             Assert.Equal("Condition and Action cannot be empty", Assert.Throws<Exception>(() => setting.ValidateInput()).Message);
@@ -335,6 +335,10 @@ namespace Tests
                 Assert.Equal(5, log.Count(s => s.StartsWith("found a post ")));
                 Assert.Equal("number of posts limit reached, skip all remaing posts in this group", log.Last(s => s.StartsWith("number of posts")));
                 Assert.Equal(new[] { 704, 703, 701, 802 }.Select(PostUrl), Rows(config.GoogleSheetUrl).Select(r => r[4]));
+
+                // A later group reads no post once the limit is reached.
+                await Step(engine, "ProcessUrlAsync", control, Other);
+                Assert.Equal(5, log.Count(s => s.StartsWith("found a post ")));
             }
         }
 

@@ -97,5 +97,43 @@ namespace Tests
             Assert.Equal(new[] { "", "Bob", "https://x/bob" }, new[] { plain[0].UserId, plain[0].UserName, plain[0].UserProfileUrl });
             Assert.Equal(new[] { "Why?", "Food", "How?", "" }, plain[0].QuestionAndAnswersPair);
         }
+
+        [Fact]
+        public void AppendGoesBelowTheLastRowAndSkipsARequestWithoutUserIdAlreadyThere()
+        {
+            // The first block read, rows 2 to 5001, holds a short row and a row without user id.
+            var rows = new[] { new[] { "header" }, new[] { "", "Cooking", "" }, new[] { "", "Cooking", "", "Bob" } }
+                .Concat(Enumerable.Range(4, 4998).Select(i => new[] { "", "Cooking", i.ToString(), "User" }))
+                .Concat(new[] { new[] { "", "Hiking", "100003", "Carol" } }).ToArray();
+            var url = StandIns.NewSheet(rows);
+            var open = new Func<GoogleSheet>(() =>
+            {
+                var sheet = new GoogleSheet("Tests", SpreadSheetId(url), Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ClientSecret.json"));
+                sheet.Open();
+                return sheet;
+            });
+            // The sheet shows local times; here the local zone is nine hours ahead of UTC.
+            Environment.SetEnvironmentVariable("TZ", "Asia/Tokyo");
+            TimeZoneInfo.ClearCachedData();
+            try
+            {
+                var first = open();
+                Assert.Equal("Carol", first.ReadAll().Single(r => r.RowNumberInSpreadSheet == 5002).UserName);
+                var bob = Req("Cooking", null);
+                bob.UserName = "Bob";
+                var dan = Req("Hiking", "100004");
+                dan.ScrapeTimeUTC = new DateTime(2024, 1, 2, 3, 4, 5, DateTimeKind.Utc);
+                first.Append(new[] { bob, dan });
+
+                Assert.Equal(5003, dan.RowNumberInSpreadSheet);
+                Assert.Equal(new[] { new[] { "2024-01-02 12:04:05", "Hiking", "100004" } }, StandIns.OpenSheet(url).ReadRange<string>("A5003:C5010"));
+                Assert.Equal(dan.ScrapeTimeUTC, open().ReadAll().Single(r => r.UserId == "100004").ScrapeTimeUTC);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TZ", null);
+                TimeZoneInfo.ClearCachedData();
+            }
+        }
     }
 }

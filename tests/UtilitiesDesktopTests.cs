@@ -43,7 +43,7 @@ namespace Tests
         /// <summary>
         /// Cooking Club: Bob's post 901 (comments c1-c5, c4 with replies r1-r4) and the bakery's 902.
         /// Soup Club: posts 921-925 for the search. The bakery's posts 801-802 and inbox threads with
-        /// seven people; the flower shop's posts 811-813 to write on.
+        /// seven people; the flower shop's posts 811-813 to write on; the tea shop with nothing.
         /// </summary>
         public class LoggedInBrowser : IDisposable
         {
@@ -58,7 +58,7 @@ namespace Tests
                 {
                     users = names.Select((name, i) => new { id = (100001 + i).ToString(), name, email = i == 0 ? "alice@example.com" : null, password = i == 0 ? "secret" : null }),
                     groups = new[] { new { id = "cookingclub", numericId = "5001", name = "Cooking Club", members = new[] { "100001" } }, new { id = "soupclub", numericId = "5002", name = "Soup Club", members = new[] { "100001" } } },
-                    pages = new[] { new { id = "bakery", name = "Sunny Bakery", admins = new[] { "100001" } }, new { id = "flowershop", name = "Green Flowers", admins = new[] { "100001" } } },
+                    pages = new[] { new { id = "bakery", name = "Sunny Bakery", admins = new[] { "100001" } }, new { id = "flowershop", name = "Green Flowers", admins = new[] { "100001" } }, new { id = "teashop", name = "Tea Shop", admins = new[] { "100001" } } },
                     posts = new[]
                     {
                         Post("901", "cookingclub", null, "100002", 3600, LongText("post 1"), comments),
@@ -265,6 +265,12 @@ namespace Tests
             Assert.True(SpinWait.SpinUntil(() => _Browser.FindElement("//div[@id='messages']").TextOnScreen.Contains("Sunny Bakery: Thanks Bob"), 5000));
             var saved = StandIns.FacebookState()["threads"].Single(t => (string)t["id"] == "7001")["messages"].Last();
             Assert.Equal(new[] { "bakery", "Thanks Bob" }, new[] { (string)saved["authorId"], (string)saved["text"] });
+
+            // The tea shop's inbox has no threads, so there is nothing to scroll.
+            _Browser.GoTo("https://www.facebook.com/teashop/inbox");
+            var empty = new Inbox("https://www.facebook.com/teashop");
+            Assert.Empty(empty.GetThreadsOnBrowser(_Browser));
+            empty.ScrollDownThreadList(_Browser);
         }
 
         [Fact]

@@ -204,6 +204,7 @@ namespace Tests
         {
             Assert.Equal("123", Utilities.Facebook.PageInbox.Thread.GetItemIdFromUrl("https://www.facebook.com/bakery/inbox/?mailbox_id=5&selected_item_id=123"));
             Assert.Equal("123", Utilities.Facebook.PageInbox.Thread.GetItemIdFromUrl("https://www.facebook.com/bakery/inbox/?selected_item_id=123/"));
+            Assert.Equal("123", Utilities.Facebook.PageInbox.Thread.GetItemIdFromUrl("https://www.facebook.com/bakery/inbox/?selected_item_id=123&mailbox_id=5"));
             Assert.Null(Utilities.Facebook.PageInbox.Thread.GetItemIdFromUrl("https://www.facebook.com/bakery/inbox/"));
         }
 

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Text;
 using Utilities;
 using Utilities.Facebook;
@@ -47,6 +48,18 @@ namespace Tests
             Assert.Equal("456", UrlHelper.GetIdOfPostFromUrl("https://www.facebook.com/groups/123/permalink/456/"));
             Assert.Equal("https://mbasic.facebook.com/groups/abc", UrlHelper.GetUrlOfBasicView("https://www.facebook.com/groups/ABC"));
             Assert.Throws<Exception>(() => UrlHelper.GetIdOfPostFromUrl("https://www.facebook.com/groups/123"));
+            Assert.EndsWith("/groups/soupclub/search?query=fish%20%26%20chips%23", UrlHelper.GetUrlOfPostsOfGroupMatchingToWord("soupclub", "fish & chips#"));
+        }
+
+        [Fact]
+        public void RadioButtonSelectedByItsLabelCallsBack()
+        {
+            Utilities.UI.InputGroups.RadioButton selected = null;
+            var radio = new Utilities.UI.InputGroups.RadioButton("choice", "Choice", r => selected = r);
+            var label = radio.GetPanel().Controls[0].Controls.OfType<System.Windows.Forms.Label>().Single();
+            typeof(System.Windows.Forms.Control).GetMethod("OnClick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(label, new object[] { EventArgs.Empty });
+            Assert.True(radio.IsChecked);
+            Assert.Same(radio, selected);
         }
 
         [Fact]

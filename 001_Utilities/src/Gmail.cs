@@ -13,8 +13,8 @@ namespace Utilities
         {
             try
             {
-                MailMessage mail = new MailMessage();
-                SmtpClient SmtpServer = new SmtpClient("smtp.gmail.com");
+                using MailMessage mail = new MailMessage();
+                using SmtpClient SmtpServer = new SmtpClient("smtp.gmail.com");
 
                 mail.From = new MailAddress(sender_email);
                 mail.To.Add(recipient_email);

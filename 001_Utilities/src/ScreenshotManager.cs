@@ -85,9 +85,9 @@ namespace Utilities
                 _IsFirstSaveScreenshot = false;                
             }
 
-            // The name has one-second resolution, so two saves in the same second get the same
-            // name. Only the file name is returned, not the folder path.
-            string fileName = DateTime.Now.ToString("yyyyMMddHHmmss") + ".png";
+            // The name has millisecond resolution, so saves in the same second get names of their
+            // own. Only the file name is returned, not the folder path.
+            string fileName = DateTime.Now.ToString("yyyyMMddHHmmssfff") + ".png";
             
             // save
 

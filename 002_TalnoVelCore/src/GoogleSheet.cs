@@ -18,6 +18,10 @@ namespace TalnoVelCore {
         /// </summary>
         Dictionary<string, Dictionary<string, List<Request>>> _Cache = null;
         string[] _AdditionalFields = null;
+        /// <summary>
+        /// The row below the last row read or written; the next append starts there.
+        /// </summary>
+        int _NextRowNumber = 2;
 
         public GoogleSheet(string appName, string googleSpreadsheetId, string clientSecretFileName, bool withDetailFields = true) {
             AppName = appName;
@@ -125,7 +129,7 @@ namespace TalnoVelCore {
             for(int i = 2; ; i += 5000) {
                 var rowsOfRequest = ReadByRowNumber(i, 5000);
                 ret.AddRange(rowsOfRequest);
-                if(rowsOfRequest.Length < 5000) {
+                if(_NextRowNumber < i + 5000) {
                     break;
                 }
             }
@@ -140,7 +144,7 @@ namespace TalnoVelCore {
                 var rowNumber = startRowNumber;
                 foreach (var d in data) {
                     if (rowNumber > 1) { // 1st row is header
-                        if (d.Length < 3) continue;
+                        if (d.Length < 3) { rowNumber++; continue; }
                         try {
                             var i = 0;
 
@@ -150,7 +154,8 @@ namespace TalnoVelCore {
                             if (string.IsNullOrEmpty(t1)) {
                                 scrapeTimeUTC = DateTime.MinValue;
                             } else {
-                                scrapeTimeUTC = DateTime.ParseExact(t1, "yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
+                                // Append writes the local time.
+                                scrapeTimeUTC = DateTime.ParseExact(t1, "yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AssumeLocal | System.Globalization.DateTimeStyles.AdjustToUniversal);
                             }
 
                             // 2. Group Name
@@ -160,7 +165,7 @@ namespace TalnoVelCore {
                             string userId;
                             if (_WithDetailFields) {
                                 userId = d[i++];
-                                if (userId.Length == 0) userId = "";
+                                if (userId.Length == 0) userId = null;
                             } else {
                                 userId = "";
                             }
@@ -211,6 +216,7 @@ namespace TalnoVelCore {
                     }
                     rowNumber++;
                 }
+                _NextRowNumber = rowNumber;
             }
             return ret.ToArray();
         }
@@ -236,7 +242,7 @@ namespace TalnoVelCore {
 
             int added = 0;
             var data = new List<string[]>();
-            int newRowNumber = Count + 2;// count + header + 1
+            int newRowNumber = _NextRowNumber;
             foreach (var request in requests) {
                 // check if the requests are not already saved previously
                 var find = FindFromCache(request.UserId ?? request.UserName, request.GroupName);
@@ -305,8 +311,9 @@ namespace TalnoVelCore {
                 AddToCache(request);
             }
             if (added > 0) {
-                // With Count 10 and 3 rows added, the range is A12:Z14.
+                // With 10 rows below the header and 3 rows added, the range is A12:Z14.
                 _spreadsheet.AppendRange("A" + newRowNumber + ":Z" + (newRowNumber + added - 1), data.ToArray());
+                _NextRowNumber = newRowNumber + added;
             }
         }
     }

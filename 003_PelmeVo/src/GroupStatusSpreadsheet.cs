@@ -11,6 +11,10 @@ namespace PelmeVo
     {
         GoogleSpreadSheet _Spreadsheet;
         Dictionary<string, int> _GroupIdToRowNumber;
+        /// <summary>
+        /// The row below the last row read or added, where the next new group goes.
+        /// </summary>
+        int _NextRowNumber = 2;
 
         public GroupStatusSpreadsheet(string url)
         {
@@ -43,7 +47,10 @@ namespace PelmeVo
                         var memberRequestCount = offset < row.Length ? row[offset++] : null;
 
                         if (string.IsNullOrEmpty(url))
+                        {
+                            index++;
                             continue;
+                        }
 
                         var groupId = UrlHelper.GetIdOfGroup(url);
 
@@ -53,6 +60,7 @@ namespace PelmeVo
 
                         index++;
                     }
+                    _NextRowNumber = startRowNumber + index;
                 }
 
                 // A null block or one shorter than 1000 rows means the end of the data.
@@ -84,9 +92,9 @@ namespace PelmeVo
                 _Spreadsheet.SetValues($"A{rowNumber.Value}:D{rowNumber.Value}", row);
             else
             {
-                // Appends after the known groups, e.g. with 5 groups known the new one goes to row
-                // 7.
-                rowNumber = _GroupIdToRowNumber.Count + 2;
+                // Appends below the last row, e.g. with 5 rows below the header the new one goes to
+                // row 7.
+                rowNumber = _NextRowNumber++;
                 _GroupIdToRowNumber.Add(groupId, rowNumber.Value);
                 _Spreadsheet.InsertValues($"A{rowNumber.Value}:D{rowNumber.Value}", row);
             }

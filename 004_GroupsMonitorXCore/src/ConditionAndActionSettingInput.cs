@@ -4,8 +4,8 @@
  * properties. The base class calls PutInputFieldControls to attach the child panels and
  * RelayoutInputFieldControls to stack them at a given width, while SetEnabled and ValidateInput
  * pass the call on to every field. The password follows its own path: HidePassword caches the
- * typed text and masks the box, and from then on the GmailPassword getter returns the cached text
- * rather than the asterisks.
+ * typed text and masks the box, and until ShowPassword or the setter the GmailPassword getter
+ * returns the cached text rather than the asterisks.
  */
 using System;
 using System.Windows.Forms;
@@ -136,7 +136,7 @@ namespace GroupsMonitorXCore
         /// Returns the cached password whenever HidePassword has stored one, so the masking
         /// asterisks are never read back as the password.
         /// </summary>
-        public string GmailPassword { get { return (_GmailPassword ?? _GmailPasswordInput.TextValue.Trim()); } set { _GmailPasswordInput.TextValue = value; } }
+        public string GmailPassword { get { return (_GmailPassword ?? _GmailPasswordInput.TextValue.Trim()); } set { _GmailPassword = null; _GmailPasswordInput.TextValue = value; } }
         /// <summary>
         /// Caches the trimmed box text and puts one asterisk per character in its place; for
         /// example, " abc12 " is cached as "abc12" and the box shows "*****".
@@ -149,9 +149,9 @@ namespace GroupsMonitorXCore
 
         public void ShowPassword()
         {
-            // Restores the box from the cache, but leaves the cache set, so the getter keeps
-            // returning the cached value.
+            // Restores the box from the cache and clears it, so the getter reads what is typed next.
             _GmailPasswordInput.TextValue = _GmailPassword;
+            _GmailPassword = null;
         }
 
         public string GoogleSheetUrl { get { return _GoogleSheetUrlInput.TextValue.Trim(); } set { _GoogleSheetUrlInput.TextValue = value; } }

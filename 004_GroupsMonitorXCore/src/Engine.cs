@@ -58,13 +58,14 @@ namespace GroupsMonitorXCore
         {
             try
             {
-                // Writes rows buffered since the last timed flush; any exception is swallowed so
-                // the round still finishes through the base call.
-                _GoogleSheet.FlushWriteCache();
+                // Writes rows buffered since the last timed flush (there is no sheet when the
+                // licence check ended the run); an exception is reported and the round still
+                // finishes through the base call.
+                _GoogleSheet?.FlushWriteCache();
             }
-            catch
+            catch (Exception ex)
             {
-
+                OnError(ex.ToString());
             }
 
             return base.AfterRunThreadFuncAsync();

@@ -151,8 +151,17 @@ namespace GroupsMonitorXCore
                 if (_WriteCache.Count > 0)
                 {
                     // Example: three queued rows with the first empty row at 12001 go to
-                    // A12001:E12003, and the next write starts at 12004.
-                    _spreadsheet.AppendRange($"A{rowIndex1}:E{rowIndex1 + _WriteCache.Count - 1}", _WriteCache.ToArray());
+                    // A12001:E12003, and the next write starts at 12004. A failed append leaves
+                    // the rows and their URLs unrecorded, for the next flush.
+                    try
+                    {
+                        _spreadsheet.AppendRange($"A{rowIndex1}:E{rowIndex1 + _WriteCache.Count - 1}", _WriteCache.ToArray());
+                    }
+                    catch
+                    {
+                        _IncludedUrls.ExceptWith(_WriteCache.Select(row => row[4]));
+                        throw;
+                    }
 
                     _GetRowNumberOfTheFirstEmptyRow = rowIndex1 + _WriteCache.Count;
 

@@ -328,7 +328,7 @@ namespace ReplySettings
             // Only the first selected item is edited; the dialog starts with that item's current
             // words, message and URL.
             var itm = _ListView.SelectedItems[0];
-            var dlg = new WordMessageForm(_TargetType, _AskForSearchWord) { Words = GetWords(itm), Message = GetMessage(itm), UrlOfGroupToTag = GetUrlOfGroupToTag(itm) };
+            using var dlg = new WordMessageForm(_TargetType, _AskForSearchWord) { Words = GetWords(itm), Message = GetMessage(itm), UrlOfGroupToTag = GetUrlOfGroupToTag(itm) };
             if (dlg.ShowDialog() != DialogResult.OK)
             {
                 return;
@@ -340,7 +340,7 @@ namespace ReplySettings
 
         private void AddMenu_Click(object sender, EventArgs e)
         {
-            var dlg = new WordMessageForm(_TargetType, _AskForSearchWord);
+            using var dlg = new WordMessageForm(_TargetType, _AskForSearchWord);
             if (dlg.ShowDialog() != DialogResult.OK)
             {
                 return;

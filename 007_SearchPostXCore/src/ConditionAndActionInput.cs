@@ -3,7 +3,7 @@
  * edit and delete these pairs through a right-click menu. Each list row keeps its
  * ConditionAndAction object in Tag, and the ConditionAndActions property reads and writes those
  * objects; the row text is for display only. ValidateInput rejects an empty list and, when only
- * one address is allowed, warns if the conditions name several.
+ * one address is allowed, conditions that name several.
  */
 using System;
 using System.Collections.Generic;
@@ -166,7 +166,7 @@ namespace SearchPostXCore
 			}
 			var itm = _ListView.SelectedItems[0];
 			// The dialog starts from the row's current pair; on cancel the row is left as it was.
-			var frm = new ConditionAndActionForm
+			using var frm = new ConditionAndActionForm
 			{
 				ConditionAndAction = GetConditionAndAction(itm),
 			};
@@ -180,7 +180,7 @@ namespace SearchPostXCore
 
 		private void AddMenu_Click(object sender, EventArgs e)
 		{
-			var frm = new ConditionAndActionForm();
+			using var frm = new ConditionAndActionForm();
 
 			if (frm.ShowDialog() != DialogResult.OK)
 			{
@@ -204,7 +204,7 @@ namespace SearchPostXCore
 				// Check if there is only one email address in actions
 				if (this.ConditionAndActions.Where(ca => ca.SendEmail).Select(ca => ca.Email).Distinct().Count() > 1)
 				{
-					MessageBox.Show("You are not allowed to send notification to multiple email addresses");
+					throw new Exception("You are not allowed to send notification to multiple email addresses");
 				}
 			}
 		}

@@ -2,7 +2,8 @@
  * Groups the notification settings of a search: the sender's Gmail and password, the URL of the
  * sheet that found posts are written to, and the list of conditions with the address each one
  * notifies. The password follows its own path: HidePassword keeps the typed text and masks the
- * box, and from then on the GmailPassword getter returns the kept text rather than the asterisks.
+ * box, and until ShowPassword or the setter the GmailPassword getter returns the kept text rather
+ * than the asterisks.
  */
 using System;
 using System.Windows.Forms;
@@ -87,7 +88,7 @@ namespace SearchPostXCore
 		/// The getters trim their text.
 		/// </summary>
 		public string Gmail { get { return _GmailInput.TextValue.Trim(); } set { _GmailInput.TextValue = value; } }
-		public string GmailPassword { get { return (_GmailPassword ?? _GmailPasswordInput.TextValue.Trim()); } set { _GmailPasswordInput.TextValue = value; } }
+		public string GmailPassword { get { return (_GmailPassword ?? _GmailPasswordInput.TextValue.Trim()); } set { _GmailPassword = null; _GmailPasswordInput.TextValue = value; } }
 		public string GoogleSheetUrl { get { return _GoogleSheetUrlInput.TextValue.Trim(); } set { _GoogleSheetUrlInput.TextValue = value; } }
 
 		/// <summary>
@@ -100,11 +101,12 @@ namespace SearchPostXCore
 		}
 
 		/// <summary>
-		/// Puts the kept password back in the box; the getter keeps returning it.
+		/// Puts the kept password back in the box and forgets it, so the getter reads the box again.
 		/// </summary>
 		public void ShowPassword()
 		{
 			_GmailPasswordInput.TextValue = _GmailPassword;
+			_GmailPassword = null;
 		}
 	}
 }

@@ -125,6 +125,12 @@ namespace SearchPostXCore
                 {
                     OnStatus(url);
 
+                    if (Option.NumberOfPostsToProcess.HasValue && _PostCount >= Option.NumberOfPostsToProcess.Value)
+                    {
+                        OnStatus("number of posts limit reached, skip all remaing posts in this group");
+                        return;
+                    }
+
                     await CheckPauseAndExitAsync();
                     await SleepForThrottlingRequestsAsync();
 
@@ -212,8 +218,7 @@ namespace SearchPostXCore
 
                                 // The limit is checked against the run-wide _PostCount, not a
                                 // per-group count. Once it is reached, every later group returns
-                                // after its first new post, because the count is already at or
-                                // past the limit.
+                                // before its first post.
                                 if (Option.NumberOfPostsToProcess.HasValue && _PostCount >= Option.NumberOfPostsToProcess.Value)
                                 {
                                     OnStatus("number of posts limit reached, skip all remaing posts in this group");
@@ -292,9 +297,8 @@ namespace SearchPostXCore
                         await SleepAsync(Option.SleepBetweenRound);
                     }
 
-                    // Any exception from this round, including EngineAbortedException, reaches the
-                    // empty catch below and is discarded. The finally still advances the profile
-                    // index.
+                    // An EngineAbortedException ends the run; any other exception from this round is
+                    // reported. The finally still advances the profile index.
                     try
                     {
                         OnStatus($"opening profile {Option.SelectedProfileNames[profileIndex]}");
@@ -310,8 +314,13 @@ namespace SearchPostXCore
                             }
                         }
                     }
-                    catch
+                    catch (EngineAbortedException)
                     {
+                        throw;
+                    }
+                    catch (Exception ex)
+                    {
+                        OnError(ex.ToString());
                     }
                     finally
                     {

@@ -35,15 +35,15 @@ namespace SearchPostXCore
 
 		protected override Task AfterRoundAsync()
 		{
-			// Rows still cached are flushed when the round ends, and any error here is swallowed
-			// so the round can finish.
+			// Rows still cached are flushed when the round ends (there is no sheet when the licence
+			// check ended the run), and an error here is reported so the round can finish.
 			try
 			{
-				_GoogleSheet.FlushWriteCache();
+				_GoogleSheet?.FlushWriteCache();
 			}
-			catch
+			catch (Exception ex)
 			{
-
+				OnError(ex.ToString());
 			}
 
 			return base.AfterRunThreadFuncAsync();

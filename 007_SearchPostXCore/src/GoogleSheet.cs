@@ -147,8 +147,17 @@ namespace SearchPostXCore
 
 				if (_WriteCache.Count > 0)
 				{
-					// Writing 2 rows at row 4 targets A4:F5 and sets the next empty row to 6.
-					_spreadsheet.AppendRange($"A{rowNumber}:F{rowNumber + _WriteCache.Count - 1}", _WriteCache.ToArray());
+					// Writing 2 rows at row 4 targets A4:F5 and sets the next empty row to 6. A failed
+					// append leaves the rows and their URLs unrecorded, for the next flush.
+					try
+					{
+						_spreadsheet.AppendRange($"A{rowNumber}:F{rowNumber + _WriteCache.Count - 1}", _WriteCache.ToArray());
+					}
+					catch
+					{
+						_IncludedUrls.ExceptWith(_WriteCache.Select(row => row[4]));
+						throw;
+					}
 					_GetRowNumberOfTheFirstEmptyRow = rowNumber + _WriteCache.Count;
 
 					_WriteCache.Clear();

@@ -42,7 +42,7 @@ namespace Utilities.Facebook
             Uri uri = new Uri(url);
             string path = uri.AbsolutePath;
             if (!path.ToLower().Contains("/permalink/")) return false;
-            string after = path.Substring(path.IndexOf("/permalink/") + "/permalink/".Length);
+            string after = path.Substring(path.ToLower().IndexOf("/permalink/") + "/permalink/".Length);
             if (after.Length == 0) return false;
             if (after.StartsWith("?")) return false;
             int index = after.IndexOf('/');
@@ -138,7 +138,7 @@ namespace Utilities.Facebook
             Uri uri = new Uri(url);
             string path = uri.AbsolutePath;
             if (!path.ToLower().Contains("/groups/")) return false;
-            string after = path.Substring(path.IndexOf("/groups/") + "/groups/".Length);
+            string after = path.Substring(path.ToLower().IndexOf("/groups/") + "/groups/".Length);
             if (after.Length == 0) return false;
             if (after.StartsWith("?")) return false;
             return true;
@@ -150,7 +150,7 @@ namespace Utilities.Facebook
             if (index >= 0)
                 url = url.Substring(index + 3);
             string[] parts = url.Split('/');
-            return parts[2];
+            return parts[2].Split('?')[0];
         }
 
         public static string GetUrlOfMView(string url)
@@ -258,7 +258,7 @@ namespace Utilities.Facebook
 
         public static string GetUrlOfPostsOfGroupMatchingToWord(string groupId, string word)
         {
-            return $"https://www.facebook.com/groups/{groupId}/search?query=" + Uri.EscapeUriString(word);
+            return $"https://www.facebook.com/groups/{groupId}/search?query=" + Uri.EscapeDataString(word);
         }
 
         /// <summary>

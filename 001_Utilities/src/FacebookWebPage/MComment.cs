@@ -110,14 +110,17 @@ namespace Utilities.FacebookWebPage
                 try
                 {
                     var post_button = _ContainerDiv.WaitUntilElementExist(".//button[@data-sigil='touchable composer-submit']", TimeSpan.FromSeconds(10));
-                    // Once a click has happened, a later pass that finds the button missing,
-                    // hidden or disabled ends the loop.
+                    // The button is clicked once, when shown and enabled; after that click, a later
+                    // pass that finds it missing, hidden or disabled ends the loop.
                     if (!(post_button != null && post_button.IsDisplayed) || !string.IsNullOrEmpty(post_button.GetAttribute("disabled")))
                     {
                         if (success) break;
                     }
-                    post_button.Click();
-                    success = true;
+                    else if (!success)
+                    {
+                        post_button.Click();
+                        success = true;
+                    }
                 }
                 catch { }
                 System.Threading.Thread.Sleep(1000);

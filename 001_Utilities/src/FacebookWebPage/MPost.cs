@@ -36,8 +36,9 @@ namespace Utilities.FacebookWebPage
             {
                 if (_Message == null)
                 {
+                    // A post without a message block, such as a photo alone, has an empty message.
                     var div = _ContainerDiv.FindElement(".//div[@data-ad-preview='message']");
-                    _Message = div.TextOnScreen.Trim();
+                    _Message = div?.TextOnScreen.Trim() ?? "";
                 }
                 return _Message;
             }
@@ -65,7 +66,7 @@ namespace Utilities.FacebookWebPage
         private string _AuthorProfileUrl = null, _AuthorName = null;
         /// <summary>
         /// Posts by names without a profile link fall back to the strong element's text, with an
-        /// empty profile URL.
+        /// empty profile URL; without a strong element the name is empty too.
         /// </summary>
         private void LoadAuthor()
         {
@@ -79,7 +80,7 @@ namespace Utilities.FacebookWebPage
             }
             else
             {
-                _AuthorName = strong.TextOnScreen.Trim();
+                _AuthorName = strong?.TextOnScreen.Trim() ?? "";
                 _AuthorProfileUrl = "";
             }
         }

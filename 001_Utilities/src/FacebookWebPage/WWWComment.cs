@@ -421,6 +421,10 @@ namespace Utilities.FacebookWebPage
             textarea.SendKeys(msg);
 
             var confirm_button = form.FindElement(".//button[@type='submit'][contains(@class, 'layerConfirm')]");
+            if (confirm_button == null)
+            {
+                throw new Exception("cant find send button");
+            }
             confirm_button.Click();
             // Sending counts as done once the submit button is gone or hidden, checked every 3s
             // for up to 30s.

@@ -78,8 +78,8 @@ namespace Utilities.FacebookWebPage
                             // caching a truncated message.
                             div = _ContainerDiv.FindElement(".//div", "userContent");
                             seeMore = div?.FindElement(".//a", "see_more_link");
-                            // can't load 'see more' text
-                            if (seeMore != null && seeMore.IsDisplayed)
+                            // can't load 'see more' text, or the content is not back yet
+                            if (div == null || seeMore != null && seeMore.IsDisplayed)
                                 throw new Exception("cant load post content");
                         }
                     }

@@ -92,8 +92,8 @@ namespace Utilities.UI
         }
 
         /// <summary>
-        /// The mode is chosen from the button text. Exceptions are swallowed here, so a failed
-        /// validation or start leaves the button and inputs as they were.
+        /// The mode is chosen from the button text. An exception is shown in a message box, and a
+        /// failed validation or start leaves the button and inputs as they were.
         /// </summary>
         private void StartButton_Click(object sender, EventArgs e)
         {
@@ -104,7 +104,7 @@ namespace Utilities.UI
                 else
                     OnStop();
             }
-            catch (Exception) { }
+            catch (Exception ex) { MessageBox.Show(ex.Message); }
         }
 
         protected virtual void OnStart()
@@ -325,7 +325,7 @@ namespace Utilities.UI
             {
                 int[] ns = input.Value.Trim().Split(new char[] { ' ', '-', '/', ':' }).Select(s => int.Parse(s)).ToArray();
                 DateTime t = new DateTime(ns[0], ns[1], ns[2], ns[3], ns[4], ns.Length > 5 ? ns[5] : 0);
-                input.Value = t.ToString("yyyy-MM-dd HH:mm:ss");
+                input.Value = t.ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
             }
             catch
             {

@@ -66,7 +66,7 @@ namespace Utilities.Facebook.PageInbox
         {
             var list = new List<Thread>();
             BrowserElement container = browser.FindElement("//div[contains(@class, '_24tx')]", null);
-            BrowserElement[] t = container.FindElements("./div", null);
+            BrowserElement[] t = container?.FindElements("./div", null) ?? new BrowserElement[0];
             foreach (var item in t)
             {
                 var thread = new Thread(browser, item, this);
@@ -86,6 +86,8 @@ namespace Utilities.Facebook.PageInbox
             // rows.
             var threads = _GetThreadsOnBrowserCache == null ? GetThreadsOnBrowser(browser) : _GetThreadsOnBrowserCache;
             _GetThreadsOnBrowserCache = null;
+            // An empty list has nothing to scroll.
+            if (threads.Length == 0) return;
 
             var firstVisible = threads.FirstOrDefault();
             var lastVisalbe = threads.LastOrDefault();

@@ -148,7 +148,7 @@ namespace Utilities.Facebook.PageInbox
             if (start < 0) return null;
             
             var subStr = url.Substring(start);
-            var endIndex = subStr.IndexOfAny("/?".ToCharArray());
+            var endIndex = subStr.IndexOfAny("/?&".ToCharArray());
             if(endIndex != -1) subStr = subStr.Substring(0, endIndex);
             return subStr.Split('=')[1];
         }

@@ -88,8 +88,8 @@ namespace Utilities.UI.InputGroups
         }
 
         /// <summary>
-        /// Only a click on the radio itself calls the callback. A label click sets Checked, which
-        /// does not raise Click.
+        /// A click on the radio calls the callback; a label click sets Checked, which does not
+        /// raise Click, and calls it in Label_Click.
         /// </summary>
         private void RadioButton_Click(object sender, EventArgs e)
         {
@@ -103,6 +103,7 @@ namespace Utilities.UI.InputGroups
             if (_RadioButton.Enabled)
             {
                 _RadioButton.Checked = true;
+                _OnSelectedCallback?.Invoke(this);
             }
         }
 
