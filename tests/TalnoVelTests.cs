@@ -63,12 +63,16 @@ namespace Tests
             }
         }
 
+        static GoogleSheet OpenSheet(string url, bool withDetailFields = true)
+        {
+            var sheet = new GoogleSheet("Tests", SpreadSheetId(url), Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ClientSecret.json"), withDetailFields);
+            sheet.Open();
+            return sheet;
+        }
+
         static Request[] ReadBack(bool withDetailFields, params string[][] rows)
         {
-            var id = SpreadSheetId(StandIns.NewSheet(rows));
-            var sheet = new GoogleSheet("Tests", id, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ClientSecret.json"), withDetailFields);
-            sheet.Open();
-            return sheet.ReadAll().OrderBy(r => r.RowNumberInSpreadSheet).ToArray();
+            return OpenSheet(StandIns.NewSheet(rows), withDetailFields).ReadAll().OrderBy(r => r.RowNumberInSpreadSheet).ToArray();
         }
 
         static string SpreadSheetId(string url)
@@ -106,18 +110,12 @@ namespace Tests
                 .Concat(Enumerable.Range(4, 4998).Select(i => new[] { "", "Cooking", i.ToString(), "User" }))
                 .Concat(new[] { new[] { "", "Hiking", "100003", "Carol" } }).ToArray();
             var url = StandIns.NewSheet(rows);
-            var open = new Func<GoogleSheet>(() =>
-            {
-                var sheet = new GoogleSheet("Tests", SpreadSheetId(url), Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ClientSecret.json"));
-                sheet.Open();
-                return sheet;
-            });
             // The sheet shows local times; here the local zone is nine hours ahead of UTC.
             Environment.SetEnvironmentVariable("TZ", "Asia/Tokyo");
             TimeZoneInfo.ClearCachedData();
             try
             {
-                var first = open();
+                var first = OpenSheet(url);
                 Assert.Equal("Carol", first.ReadAll().Single(r => r.RowNumberInSpreadSheet == 5002).UserName);
                 var bob = Req("Cooking", null);
                 bob.UserName = "Bob";
@@ -127,7 +125,7 @@ namespace Tests
 
                 Assert.Equal(5003, dan.RowNumberInSpreadSheet);
                 Assert.Equal(new[] { new[] { "2024-01-02 12:04:05", "Hiking", "100004" } }, StandIns.OpenSheet(url).ReadRange<string>("A5003:C5010"));
-                Assert.Equal(dan.ScrapeTimeUTC, open().ReadAll().Single(r => r.UserId == "100004").ScrapeTimeUTC);
+                Assert.Equal(dan.ScrapeTimeUTC, OpenSheet(url).ReadAll().Single(r => r.UserId == "100004").ScrapeTimeUTC);
             }
             finally
             {
