@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
 # Builds everything, starts the stand-ins with the sample data, and starts one program in its own
 # folder under Mono (in a virtual display when there is none).
-# Usage: bash stubs/run.sh 002_TalnoVelCore/bin/Debug/net48/TalnoVel.exe
+# Usage: bash stubs/run.sh TalnoVelCore/bin/Debug/net48/TalnoVel.exe
 set -uo pipefail
 cd "$(dirname "$0")/.."
 dotnet build Tools.slnx -v q -nologo -nodeReuse:false || exit 1
