@@ -283,8 +283,7 @@ namespace Utilities
         protected DateTime ReadDateTime(string key, DateTime defaultValue)
         {
             // Stored as ticks. The DateTimeKind is not kept, so values read back are Unspecified.
-            var ms = ReadLong(key, defaultValue.Ticks);
-            return new DateTime(ms);
+            return new DateTime(ReadLong(key, defaultValue.Ticks));
         }
         protected bool WriteDateTime(string key, DateTime val)
         {

@@ -88,12 +88,9 @@ namespace Utilities.Browser
 
                 // Same path building and token filter as FindElement; no match gives an empty
                 // array.
-                var elements = _element.FindElements(By.XPath(xpath))?.
+                return _element.FindElements(By.XPath(xpath))?.
                                Where(e => string.IsNullOrEmpty(className) || e.GetAttribute("class").Split(' ').Contains(className)) 
                                 ?.Select(e => new BrowserElement(_browser, e))?.ToArray();
-
-
-                return elements;
             }
             catch (NoSuchElementException)
             {
@@ -107,8 +104,8 @@ namespace Utilities.Browser
         /// </summary>
         public BrowserElement WaitUntilElementExist(string xpath, TimeSpan timeout, string className = null)
         {
-            DateTime timeoutTime = DateTime.UtcNow;
-            while (DateTime.UtcNow < timeoutTime + timeout)
+            DateTime startTime = DateTime.UtcNow;
+            while (DateTime.UtcNow < startTime + timeout)
             {
                 var element = FindElement(xpath, className);
                 if (element != null)

@@ -16,11 +16,10 @@ namespace Utilities.Facebook
         /// </summary>
         public static bool IsUrlOfOnePost(string url)
         {
-            string OUT;
-            return IsUrlOfOnePostFormat1(url, out OUT)
-                || IsUrlOfOnePostFormat2(url, out OUT)
-                || IsUrlOfOnePostFormat3(url, out OUT)
-                || IsUrlOfOnePostFormat4(url, out OUT);
+            return IsUrlOfOnePostFormat1(url, out _)
+                || IsUrlOfOnePostFormat2(url, out _)
+                || IsUrlOfOnePostFormat3(url, out _)
+                || IsUrlOfOnePostFormat4(url, out _);
         }
 
         public static string GetIdOfPostFromUrl(string url)
@@ -66,13 +65,13 @@ namespace Utilities.Facebook
             string[] operands = query.TrimStart('?').Split('&');
             bool viewPost = Array.Exists(operands, q =>
             {
-                var t = q.Split('=');
-                return t.Length == 2 && t[0] == "view" && t[1] == "permalink";
+                var keyValue = q.Split('=');
+                return keyValue.Length == 2 && keyValue[0] == "view" && keyValue[1] == "permalink";
             });
             if (!viewPost) return false;
 
             id = operands
-                .Select(q => { var t = q.Split('='); if (t.Length == 2 && t[0] == "id") return t[1]; else return null; })
+                .Select(q => { var keyValue = q.Split('='); if (keyValue.Length == 2 && keyValue[0] == "id") return keyValue[1]; else return null; })
                 .FirstOrDefault(v => v != null);
 
             return true;
@@ -93,7 +92,7 @@ namespace Utilities.Facebook
             string query = uri.Query;
             var operands = query.TrimStart('?').Split('&');
             id = operands
-                .Select(q => { var t = q.Split('='); if (t.Length == 2 && t[0] == "id") return t[1]; else return null; })
+                .Select(q => { var keyValue = q.Split('='); if (keyValue.Length == 2 && keyValue[0] == "id") return keyValue[1]; else return null; })
                 .FirstOrDefault(v => v != null);
 
             return true;
@@ -231,10 +230,10 @@ namespace Utilities.Facebook
                     string[] ops = query.Split('&');
                     foreach (string op in ops)
                     {
-                        string[] tmp = op.Split('=');
-                        if (tmp[0] == "id")
+                        string[] keyValue = op.Split('=');
+                        if (keyValue[0] == "id")
                         {
-                            return tmp[1];
+                            return keyValue[1];
                         }
                     }
                 }
@@ -272,15 +271,15 @@ namespace Utilities.Facebook
             var ops = query.Split('&');
             foreach (string op in ops)
             {
-                string[] tmp = op.Split('=');
-                if (tmp.Length != 2)
+                string[] keyValue = op.Split('=');
+                if (keyValue.Length != 2)
                 {
                     continue;
                 }
-                string keyDecoded = System.Net.WebUtility.UrlDecode(tmp[0]);
+                string keyDecoded = System.Net.WebUtility.UrlDecode(keyValue[0]);
                 if(keyDecoded == "comment_id")
                 {
-                    return System.Net.WebUtility.UrlDecode(tmp[1]);
+                    return System.Net.WebUtility.UrlDecode(keyValue[1]);
                 }
             }
             throw new Exception("not a valid comment url format");

@@ -161,8 +161,7 @@ namespace Utilities.FacebookWebPage
 
         private Browser.BrowserElement GetLoadMoreReplyButton()
         {
-            var rtn = _ContainerDiv.FindElement(".//div[@data-sigil='replies-see-prev']");
-            return rtn;
+            return _ContainerDiv.FindElement(".//div[@data-sigil='replies-see-prev']");
         }
 
         /// <summary>
@@ -213,9 +212,7 @@ namespace Utilities.FacebookWebPage
             }
 
             var divs = _ContainerDiv.FindElements(".//div[@data-sigil='comment inline-reply']");
-            var rtn = divs.Select(div => new MReply(_Browser, div,this)).ToArray();
-
-            return rtn;
+            return divs.Select(div => new MReply(_Browser, div,this)).ToArray();
         }
     }
 }

@@ -147,14 +147,12 @@ namespace Utilities.FacebookWebPage
                 var c = new MComment(_Browser, div, this);
                 rtn.Add(c);
             }
-            var array = rtn.ToArray();
-            return array;
+            return rtn.ToArray();
         }
 
         private Browser.BrowserElement GetLoadMoreCommentButton()
         {
-            var rtn = _ContainerDiv.FindElement(".//div[starts-with(@id, 'see_prev_')]//a");
-            return rtn;
+            return _ContainerDiv.FindElement(".//div[starts-with(@id, 'see_prev_')]//a");
         }
 
         /// <summary>

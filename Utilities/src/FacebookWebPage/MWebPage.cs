@@ -31,10 +31,9 @@ namespace Utilities.FacebookWebPage
                     {
                         postDivs = _Browser.FindElements("//div[@id='m_story_permalink_view']");
                     }
-                    var posts = postDivs != null
+                    return postDivs != null
                         ? postDivs.Select(div => new MPost(_Browser, div)).ToArray()
                        : null;
-                    return posts;
                 }
                 catch
                 {

@@ -270,8 +270,7 @@ namespace Utilities.FacebookWebPage
             {
                 divs = li.FindElements(".//div[@data-testid='UFI2CommentsList/root_depth_1']/div");
             }
-            var rtn = divs.Select(div => new WWWReply(_Browser, div, this)).ToArray();
-            return rtn;
+            return divs.Select(div => new WWWReply(_Browser, div, this)).ToArray();
         }
 
         public void ClickTimestampAnchor()
@@ -379,9 +378,7 @@ namespace Utilities.FacebookWebPage
 
         private Browser.BrowserElement GetPrivateMessageButton()
         {
-            var rtn = _ContainerDiv.FindElement(".//a[contains(@href, '/messaging/')]");
-
-            return rtn;
+            return _ContainerDiv.FindElement(".//a[contains(@href, '/messaging/')]");
         }
         /// <summary>
         /// True only while a messaging link is present in the comment.

@@ -29,8 +29,7 @@ namespace Utilities.FacebookWebPage
         public static Browser.BrowserElement GetTimestampAnchor(Browser.BrowserElement element)
         {
             ExpandIfNecessary(element);
-            var timestamp_anchor = element.FindElement(".//abbr","livetimestamp")?.FindElement("..");
-            return timestamp_anchor;
+            return element.FindElement(".//abbr","livetimestamp")?.FindElement("..");
         }
 
         public static string GetUrl(Browser.BrowserElement element)
@@ -74,8 +73,7 @@ namespace Utilities.FacebookWebPage
             // Seconds since 1970 UTC. int.Parse throws if the attribute is missing or not numeric.
             var unix_time = int.Parse(time_abbr.GetAttribute("data-utime"));
             // The result has DateTimeKind.Unspecified. ToLocalTime treats such a value as UTC.
-            var time=new DateTime(1970, 1, 1) + TimeSpan.FromSeconds(unix_time);
-            return time;
+            return new DateTime(1970, 1, 1) + TimeSpan.FromSeconds(unix_time);
         }
 
         public static string GetMessage(Browser.BrowserElement element)

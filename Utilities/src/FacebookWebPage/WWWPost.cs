@@ -235,7 +235,7 @@ namespace Utilities.FacebookWebPage
         public override Comment PostComment(string comment)
         {
             // record last comment if exist
-            var lastComment = GetCommentsOnPage().Cast<WWWComment>().LastOrDefault()?.Url;
+            var lastCommentUrl = GetCommentsOnPage().Cast<WWWComment>().LastOrDefault()?.Url;
 
             var focused = GetTextboxToPostComment();
 
@@ -262,9 +262,9 @@ namespace Utilities.FacebookWebPage
                         continue;
                     }
                     // With no earlier comment, any last comment counts as new.
-                    if ((lastComment != null && last != null &&
-                        lastComment != last.Url) ||
-                        lastComment == null)
+                    if ((lastCommentUrl != null && last != null &&
+                        lastCommentUrl != last.Url) ||
+                        lastCommentUrl == null)
                     {
                         if (newComment == null)
                         {
@@ -397,8 +397,7 @@ namespace Utilities.FacebookWebPage
         {
             get 
             {
-                var loadMoreButton = GetLoadMoreCommentButton();
-                return loadMoreButton != null;
+                return GetLoadMoreCommentButton() != null;
             }
         }
         #endregion
@@ -429,18 +428,18 @@ namespace Utilities.FacebookWebPage
             textbox.SendKeys(Keys.End);
             textbox.SendKeys("@" + wordToTag);
             Thread.Sleep(1000);
-            BrowserElement matchedLi = null;
+            BrowserElement matchedList = null;
             var slideBackMode = true;
             var expireSinceUtc = DateTime.UtcNow;
             // Tries the inline list first, then the listbox variant for up to 5 seconds per pass,
             // within an overall limit of about 5 seconds.
-            while (matchedLi == null && DateTime.UtcNow <= (expireSinceUtc + TimeSpan.FromSeconds(5)))
+            while (matchedList == null && DateTime.UtcNow <= (expireSinceUtc + TimeSpan.FromSeconds(5)))
             {
-                matchedLi = _Browser.FindElement("//ul[@data-testid='group-mentions-input-typeahead']");
-                if (matchedLi == null)
+                matchedList = _Browser.FindElement("//ul[@data-testid='group-mentions-input-typeahead']");
+                if (matchedList == null)
                 {
                     // try simulate slide mode (comment section's maximum height too small, FB will create a list box to show matches)
-                    matchedLi = _Browser.WaitUntilElementExist("//div[@data-testid='mentions-contextual-layer']/ul[@role='listbox']",
+                    matchedList = _Browser.WaitUntilElementExist("//div[@data-testid='mentions-contextual-layer']/ul[@role='listbox']",
                         TimeSpan.FromSeconds(5));
                     slideBackMode = false;
                 }
@@ -449,16 +448,16 @@ namespace Utilities.FacebookWebPage
                     slideBackMode = true;
                 }
             }
-            if (matchedLi == null)
+            if (matchedList == null)
             {
                 // cant find list
                 Thread.Sleep(1000);
             }
 
             var matchedCandidates = new List<BrowserElement>();
-            if (matchedLi != null)
+            if (matchedList != null)
             {
-                var lis = matchedLi.FindElements(".//li");
+                var lis = matchedList.FindElements(".//li");
                 bool exactMatch = false;
                 foreach (var li in lis)
                 {

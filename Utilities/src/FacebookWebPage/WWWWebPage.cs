@@ -40,10 +40,9 @@ namespace Utilities.FacebookWebPage
                             Thread.Sleep(1000);
                         }
                     }
-                    var posts = postDivs != null
+                    return postDivs != null
                         ? postDivs.Select(div => new WWWPost(_Browser, div)).ToArray()
                        : null;
-                    return posts;
                 }
                 catch
                 {

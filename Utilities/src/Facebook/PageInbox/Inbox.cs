@@ -54,8 +54,7 @@ namespace Utilities.Facebook.PageInbox
 
         public BrowserElement GetInputTextArea(Utilities.Browser.Browser browser)
         {
-            var result = browser.FindElement("//textarea[not(contains(@class, 'textMetrics'))]", null);
-            return result;
+            return browser.FindElement("//textarea[not(contains(@class, 'textMetrics'))]", null);
         }
 
         /// <summary>
@@ -66,8 +65,8 @@ namespace Utilities.Facebook.PageInbox
         {
             var list = new List<Thread>();
             BrowserElement container = browser.FindElement("//div[contains(@class, '_24tx')]", null);
-            BrowserElement[] t = container?.FindElements("./div", null) ?? new BrowserElement[0];
-            foreach (var item in t)
+            BrowserElement[] rows = container?.FindElements("./div", null) ?? new BrowserElement[0];
+            foreach (var item in rows)
             {
                 var thread = new Thread(browser, item, this);
                 if (!thread.IsValid)

@@ -31,7 +31,7 @@ namespace Utilities.Facebook.PageInbox
 
             // Reading IsValid here fetches name and timestamp at construction. Invalid rows are
             // known up front, and later reads of those two come from cache.
-            var t = IsValid;
+            _ = IsValid;
         }
 
         public double Timestamp
@@ -110,8 +110,8 @@ namespace Utilities.Facebook.PageInbox
                 {
                     try
                     {
-                        var t = UserName;
-                        var t2 = Timestamp;
+                        _ = UserName;
+                        _ = Timestamp;
                         _IsValid = true;
                     }
                     catch
