@@ -324,8 +324,8 @@ namespace TalnoVelCore {
                 // Only the plural "Groups" matches. For example, "12 Groups" gives OtherGroupCount
                 // 12.
                 var regex3 = new Regex(@".*?([0-9,]+) Group[s]$");
-                foreach (var i1 in infos) {
-                    var txt = i1.Text.Trim();
+                foreach (var infoItem in infos) {
+                    var txt = infoItem.Text.Trim();
                     var m1 = regex1.Match(txt);
                     var m2 = regex2.Match(txt);
                     var m3 = regex3.Match(txt);

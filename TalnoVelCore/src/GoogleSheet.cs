@@ -51,22 +51,22 @@ namespace TalnoVelCore {
         }
         void AddToCache(Request[] requests) {
             foreach (var r in requests) {
-                Dictionary<string, List<Request>> ph;
+                Dictionary<string, List<Request>> requestsByGroup;
                 // Rows read without detail fields get UserId "" rather than null, so they all
                 // share one key.
                 if (_Cache.ContainsKey(r.UserId ?? r.UserName)) {
-                    ph = _Cache[r.UserId ?? r.UserName];
+                    requestsByGroup = _Cache[r.UserId ?? r.UserName];
                 } else {
-                    ph = new Dictionary<string, List<Request>>();
-                    _Cache.Add(r.UserId ?? r.UserName, ph);
+                    requestsByGroup = new Dictionary<string, List<Request>>();
+                    _Cache.Add(r.UserId ?? r.UserName, requestsByGroup);
                 }
 
                 List<Request> list;
-                if (ph.ContainsKey(r.GroupName)) {
-                    list = ph[r.GroupName];
+                if (requestsByGroup.ContainsKey(r.GroupName)) {
+                    list = requestsByGroup[r.GroupName];
                 } else {
                     list = new List<Request>();
-                    ph.Add(r.GroupName, list);
+                    requestsByGroup.Add(r.GroupName, list);
                 }
                 list.Add(r);
             }
@@ -97,8 +97,8 @@ namespace TalnoVelCore {
             }
 
             var ret = new List<Request>();
-            foreach (var ph in _Cache.Values) {
-                foreach (var list in ph.Values) {
+            foreach (var requestsByGroup in _Cache.Values) {
+                foreach (var list in requestsByGroup.Values) {
                     ret.AddRange(list.ToArray());
                 }
             }
@@ -149,13 +149,13 @@ namespace TalnoVelCore {
                             var i = 0;
 
                             // 1. Scrape Time UTC
-                            var t1 = d[i++];
+                            var scrapeTimeText = d[i++];
                             DateTime scrapeTimeUTC;
-                            if (string.IsNullOrEmpty(t1)) {
+                            if (string.IsNullOrEmpty(scrapeTimeText)) {
                                 scrapeTimeUTC = DateTime.MinValue;
                             } else {
                                 // Append writes the local time.
-                                scrapeTimeUTC = DateTime.ParseExact(t1, "yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AssumeLocal | System.Globalization.DateTimeStyles.AdjustToUniversal);
+                                scrapeTimeUTC = DateTime.ParseExact(scrapeTimeText, "yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AssumeLocal | System.Globalization.DateTimeStyles.AdjustToUniversal);
                             }
 
                             // 2. Group Name
@@ -177,12 +177,12 @@ namespace TalnoVelCore {
                             var userProfileUrl = i < d.Length ? d[i++] : "";
 
                             // 6. Count of User Appearance (optional)
-                            int cua;
+                            int countOfUserAppearance;
                             if (_WithDetailFields) {
-                                var cuaStr = i < d.Length ? d[i++] : "";
-                                cua = cuaStr == "" ? 0 : int.Parse(cuaStr);
+                                var countOfUserAppearanceText = i < d.Length ? d[i++] : "";
+                                countOfUserAppearance = countOfUserAppearanceText == "" ? 0 : int.Parse(countOfUserAppearanceText);
                             } else {
-                                cua = 0;
+                                countOfUserAppearance = 0;
                             }
 
                             // 7. Q&A
@@ -208,7 +208,7 @@ namespace TalnoVelCore {
                                 UserName = userName,
                                 UserProfileUrl = userProfileUrl,
                                 QuestionAndAnswers = qa.ToArray(),
-                                CountOfUserAppearanceInSpreadsheet = cua
+                                CountOfUserAppearanceInSpreadsheet = countOfUserAppearance
                             });
                         } catch {
                             throw;// just for debug
@@ -227,8 +227,8 @@ namespace TalnoVelCore {
         public int Count {
             get {
                 int ret = 0;
-                foreach (var ph in _Cache.Values) {
-                    ret += ph.Values.Count;
+                foreach (var requestsByGroup in _Cache.Values) {
+                    ret += requestsByGroup.Values.Count;
                 }
                 return ret;
             }
@@ -269,15 +269,15 @@ namespace TalnoVelCore {
                 if (_WithDetailFields) {
                     data[added][i++] = request.CountOfUserAppearanceInSpreadsheet.ToString();
                 }
-                int q1 = 0;
+                int pairCount = 0;
                 foreach (var a in request.QuestionAndAnswers) {
                     data[added][i++] = a.Question;
                     data[added][i++] = a.Answer;
-                    q1++;
+                    pairCount++;
                 }
                 // Pads to three pairs so the later columns stay aligned; one pair skips 4 cells.
-                if (q1 < 3) {
-                    i += (3 - q1) * 2;
+                if (pairCount < 3) {
+                    i += (3 - pairCount) * 2;
                 }
                 if (_WithDetailFields) {
                     data[added][i++] = request.TimeUTC.HasValue ? request.TimeUTC.Value.ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss") : "";

@@ -5,6 +5,7 @@ using Utilities.Browser;
 
 namespace TalnoVelCore {
     /// <summary>
+    /// One join request. Container keeps its browser element and takes no part in EqualsTo.
     /// A membership request is either scraped from the page, with Container set, or read back from
     /// a sheet row, with RowNumberInSpreadSheet set.
     /// </summary>
