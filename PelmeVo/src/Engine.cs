@@ -155,34 +155,34 @@ namespace PelmeVo
             var res = new List<Request>();
             foreach (var r in requests)
             {
-                var r2 = new Request();
+                var oldRequest = new Request();
                 var user = await r.GetUserAsync();
                 var inviter = await r.GetInviterAsync();
                 
-                r2.TimeUTC = await r.GetRequestTimeUTCAsync();
-                r2.GroupName = groupName;
-                r2.UserId = await user.GetIdAsync();
-                r2.UserName = await user.GetNameAsync();
-                r2.UserProfileUrl = user.Url;
-                r2.FriendCount = await r.GetFriendCountAsync();
-                r2.FriendInGroupCount = (await r.GetFriendsInGroupAsync()).Count();
-                r2.GroupInCommonCount = (await r.GetGroupsInCommonAsync()).Count();
-                r2.OtherGroupCount = (await r.GetOpenGroupsAsync()).Count();
-                r2.QuestionAndAnswers = (await r.GetQuestionAndAnswersAsync()).Select(qa => new Request.QuestionAndAnswer { Question = qa.Question, Answer = qa.Answer }).ToArray();
-                r2.OtherFields = (await r.GetTimelineContextItemsAsync()).Select(i => i.Text).ToArray();
+                oldRequest.TimeUTC = await r.GetRequestTimeUTCAsync();
+                oldRequest.GroupName = groupName;
+                oldRequest.UserId = await user.GetIdAsync();
+                oldRequest.UserName = await user.GetNameAsync();
+                oldRequest.UserProfileUrl = user.Url;
+                oldRequest.FriendCount = await r.GetFriendCountAsync();
+                oldRequest.FriendInGroupCount = (await r.GetFriendsInGroupAsync()).Count();
+                oldRequest.GroupInCommonCount = (await r.GetGroupsInCommonAsync()).Count();
+                oldRequest.OtherGroupCount = (await r.GetOpenGroupsAsync()).Count();
+                oldRequest.QuestionAndAnswers = (await r.GetQuestionAndAnswersAsync()).Select(qa => new Request.QuestionAndAnswer { Question = qa.Question, Answer = qa.Answer }).ToArray();
+                oldRequest.OtherFields = (await r.GetTimelineContextItemsAsync()).Select(i => i.Text).ToArray();
                 // This is set when the batch is flushed, not when the request was first read.
-                r2.ScrapeTimeUTC = DateTime.UtcNow;
+                oldRequest.ScrapeTimeUTC = DateTime.UtcNow;
                 // A failure reading the inviter's name leaves Inviter empty. Failures in the other
                 // reads above propagate and abort the whole flush.
                 try
                 {
-                    r2.Inviter = await inviter.GetNameAsync();
+                    oldRequest.Inviter = await inviter.GetNameAsync();
                 }
                 catch
                 {
-                    r2.Inviter = string.Empty;
+                    oldRequest.Inviter = string.Empty;
                 }
-                res.Add(r2);
+                res.Add(oldRequest);
 
             }
 

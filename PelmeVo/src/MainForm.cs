@@ -57,14 +57,14 @@ namespace PelmeVo
             _WaitingHoursForNonAnsweredRequest = new TimeSpanInput("WaitingHoursForNonAnsweredRequest", "Waiting time for non answers request (hours)", 1, TimeSpanInput.Units.Hour);
 
 
-            Shown += MainFormNew_Shown;
+            Shown += MainForm_Shown;
         }
 
         /// <summary>
         /// Shown fires once, on first display, so the 700-pixel height replaces whatever size the
         /// form had before it appeared.
         /// </summary>
-        private void MainFormNew_Shown(object sender, EventArgs e)
+        private void MainForm_Shown(object sender, EventArgs e)
         {
             Height = 700;
         }
