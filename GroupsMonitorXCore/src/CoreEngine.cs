@@ -227,18 +227,18 @@ namespace GroupsMonitorXCore
 
 							// The post URL is used as the job label if reading the author or time
 							// fails.
-							string timeStamp = post.Url;
+							string nameForJob = post.Url;
 							try
 							{
 								var authorName = await (await post.GetAuthorAsync()).GetNameAsync();
-								timeStamp = authorName + " " + (await post.GetTimeUTCAsync()).ToLocalTime().ToString("yyyy-MM-dd HH:mm");
-								this.OnStatus($"found a post {timeStamp}");
+								nameForJob = authorName + " " + (await post.GetTimeUTCAsync()).ToLocalTime().ToString("yyyy-MM-dd HH:mm");
+								this.OnStatus($"found a post {nameForJob}");
 								if (await this.ProcessPostAsync(control, group, post, groupSearchAction))
 								{
 									this._FoundPostCount++;
 									this.AddJob(
 										true, 
-										timeStamp, 
+										nameForJob, 
 										() => Process.Start(post.Url));
 								}
 							}
@@ -248,7 +248,7 @@ namespace GroupsMonitorXCore
 							}
 							catch (Exception ex1)
 							{
-								this.AddJob(false, timeStamp, () => Process.Start(post.Url));
+								this.AddJob(false, nameForJob, () => Process.Start(post.Url));
 								this.OnError(ex1.ToString());
 							}
 

@@ -18,8 +18,7 @@ namespace GroupsMonitorXCore
         {
             // Words are split as for Word but not on '.', which only ends a sentence after an
             // address. The at-sign test runs first, so only words that contain one are parsed.
-            var res = content.Split(WordSeparators.Replace(".", "").ToCharArray(), StringSplitOptions.RemoveEmptyEntries).Select(w => w.TrimEnd('.')).Distinct().Where(w => w.Contains('@') && Email.IsValidEmail(w)).ToArray();
-            return res;
+            return content.Split(WordSeparators.Replace(".", "").ToCharArray(), StringSplitOptions.RemoveEmptyEntries).Select(w => w.TrimEnd('.')).Distinct().Where(w => w.Contains('@') && Email.IsValidEmail(w)).ToArray();
         }
 
         private static bool IsValidEmail(string text)

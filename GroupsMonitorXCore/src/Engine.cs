@@ -79,12 +79,9 @@ namespace GroupsMonitorXCore
         /// </summary>
         private async Task<bool> ProcessPostWithConditionAsync(HttpBotFramework.FacebookModels.Control control, Post post, ConditionAndAction condition, HashSet<string> matchedWordsForSavingGoogleSheet, Dictionary<string, HashSet<string>> matchedWordsForSendingEmail)
         {
-            MatchCondition matchCondytion = condition.Condition;
-            HttpBotFramework.FacebookModels.Control currControl = control;
-
             string content = await post.GetContentAsync();
             string url_of_event_in_content = await post.GetUrlOfEventInContentAsync();
-            string[] matchedWords = await matchCondytion.MatchAsync(currControl, content, url_of_event_in_content);
+            string[] matchedWords = await condition.Condition.MatchAsync(control, content, url_of_event_in_content);
             // A null or empty result counts as no match and adds nothing to either collection.
             if (matchedWords == null || matchedWords.Length == 0)
             {

@@ -66,16 +66,16 @@ namespace GroupsMonitorXCore
             {
                 _IncludedUrls.Clear();
 
-                // rowIndex0 is the first row of the current batch and rowIndex1 counts rows seen.
+                // rowIndex is the first row of the current batch and rowNumber counts rows seen.
                 // For example, 12000 filled rows are read in batches starting at rows 1, 5001 and
                 // 10001; the last batch returns 2000 rows, the loop stops, and the result is
                 // 12001.
-                var rowIndex0 = 1;
-                var rowIndex1 = 1;
+                var rowIndex = 1;
+                var rowNumber = 1;
 
                 while (true)
                 {
-                    var rows = _spreadsheet.ReadRange<string>($"A{rowIndex0}:F{rowIndex0 + BatchNumberOfRows - 1}");
+                    var rows = _spreadsheet.ReadRange<string>($"A{rowIndex}:F{rowIndex + BatchNumberOfRows - 1}");
 
                     if (rows.Length == 0)
                     {
@@ -96,15 +96,15 @@ namespace GroupsMonitorXCore
                             }
                         }
 
-                        rowIndex1++;
+                        rowNumber++;
                     }
 
                     if (rows.Length < BatchNumberOfRows) { break; }
 
-                    rowIndex0 += BatchNumberOfRows;
+                    rowIndex += BatchNumberOfRows;
                 }
 
-                _GetRowNumberOfTheFirstEmptyRow = rowIndex1;
+                _GetRowNumberOfTheFirstEmptyRow = rowNumber;
             }
 
             return _GetRowNumberOfTheFirstEmptyRow.Value;
@@ -129,7 +129,7 @@ namespace GroupsMonitorXCore
         {
             if (_WriteCache.Count > 0)
             {
-                var rowIndex1 = GetRowNumberOfTheFirstEmptyRow();
+                var rowNumber = GetRowNumberOfTheFirstEmptyRow();
 
                 // Walking backwards lets RemoveAt run without skipping entries. A URL already in
                 // the sheet is dropped, and when a URL repeats in the queue only its last entry is
@@ -155,7 +155,7 @@ namespace GroupsMonitorXCore
                     // the rows and their URLs unrecorded, for the next flush.
                     try
                     {
-                        _spreadsheet.AppendRange($"A{rowIndex1}:E{rowIndex1 + _WriteCache.Count - 1}", _WriteCache.ToArray());
+                        _spreadsheet.AppendRange($"A{rowNumber}:E{rowNumber + _WriteCache.Count - 1}", _WriteCache.ToArray());
                     }
                     catch
                     {
@@ -163,7 +163,7 @@ namespace GroupsMonitorXCore
                         throw;
                     }
 
-                    _GetRowNumberOfTheFirstEmptyRow = rowIndex1 + _WriteCache.Count;
+                    _GetRowNumberOfTheFirstEmptyRow = rowNumber + _WriteCache.Count;
 
                     _WriteCache.Clear();
                 }
