@@ -82,14 +82,13 @@ namespace ReplySettings
         /// </summary>
         private string ToXml()
         {
-            var self = this;
             var xml = new System.Xml.XmlDocument();
             var elmtReply = xml.CreateElement("Reply");
             xml.AppendChild(elmtReply);
 
-            if (self.Words != null)
+            if (Words != null)
             {
-                foreach (var wd in self.Words)
+                foreach (var wd in Words)
                 {
                     // An exact-match word is stored wrapped in double quotes, so exact "hi"
                     // becomes "\"hi\"", and FromXml strips the quotes off again.
@@ -101,13 +100,13 @@ namespace ReplySettings
             }
 
             var elmtMsg = xml.CreateElement("Message");
-            elmtMsg.InnerText = self.Message;
+            elmtMsg.InnerText = Message;
             elmtReply.AppendChild(elmtMsg);
 
-            if (!String.IsNullOrEmpty(self.UrlOfGroupToTag))
+            if (!String.IsNullOrEmpty(UrlOfGroupToTag))
             {
                 var elmtUrl = xml.CreateElement("TagUrl");
-                elmtUrl.InnerText = self.UrlOfGroupToTag;
+                elmtUrl.InnerText = UrlOfGroupToTag;
                 elmtReply.AppendChild(elmtUrl);
             }
 
