@@ -25,8 +25,8 @@ namespace SearchPostXCore
 		string _GmailPassword;
 
 		/// <summary>
-		/// multipleRecipient is passed to the condition list, which warns when it is false and the
-		/// conditions notify more than one address.
+		/// multipleRecipient is passed to the condition list, which refuses the conditions when it
+		/// is false and they notify more than one address.
 		/// </summary>
 		public ConditionAndActionSettingInput(bool multipleRecipient) : base("ConditionAndActionSetting")
 		{

@@ -74,23 +74,23 @@ namespace SearchPostXCore
 			// should send email?
 			if (condition.SendEmail)
 			{
-				HashSet<string> dict;
+				HashSet<string> resultForSendingEmail;
 				// Recipients are keyed by lower-cased address, so conditions that name the same
 				// address in different case share one e-mail with the union of their words.
 				if (matchedWordsForSendingEmail.ContainsKey(condition.Email.ToLower()))
 				{
-					dict = matchedWordsForSendingEmail[condition.Email.ToLower()];
+					resultForSendingEmail = matchedWordsForSendingEmail[condition.Email.ToLower()];
 				}
 				else
 				{
-					dict = new HashSet<string>();
-					matchedWordsForSendingEmail.Add(condition.Email.ToLower(), dict);
+					resultForSendingEmail = new HashSet<string>();
+					matchedWordsForSendingEmail.Add(condition.Email.ToLower(), resultForSendingEmail);
 				}
 				foreach (var w in matchedWords)
 				{
-					if (dict.Contains(w) == false)
+					if (resultForSendingEmail.Contains(w) == false)
 					{
-						dict.Add(w);
+						resultForSendingEmail.Add(w);
 					}
 				}
 			}
@@ -171,8 +171,7 @@ namespace SearchPostXCore
 						// Each e-mail first waits out the throttling delay. The row is already in
 						// the write cache, so a failed send still leaves the post logged.
 						await SleepForThrottlingRequestsAsync();
-						var matchedWords_sending = matchedWordsToSendingEmail[email].ToArray();
-						await SendNotificationAsync(parentGroup, post, email, matchedWords_sending);
+						await SendNotificationAsync(parentGroup, post, email, matchedWordsToSendingEmail[email].ToArray());
 					}
 				}
 				else
