@@ -72,12 +72,12 @@ namespace Tests
         {
             foreach (var file in new[] { "ClientSecret.json", "restriction.json" })
                 File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, file), file);
-            return new Configuration
+            return TempDirectory.Saving(new Configuration
             {
                 LicenseKey = "any-key", NumberOfPostsToProcess = 2, Sleep = TimeSpan.Zero, SleepBetweenPages = TimeSpan.Zero,
                 GoogleSheetUrl = StandIns.NewSheet(Header),
                 SearchConditionsGoogleSheetUrl = StandIns.NewSheet(new[] { "Name", "URL", "Words" }, new[] { "Watched", Watched, words })
-            };
+            });
         }
 
         /// <summary>

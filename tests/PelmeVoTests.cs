@@ -107,9 +107,9 @@ namespace Tests
         {
             foreach (var file in new[] { "ClientSecret.json", "restriction.json" })
                 File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, file), Path.Combine(dir.Path, file));
-            return new PelmeVo.Configuration {
+            return TempDirectory.Saving(new PelmeVo.Configuration {
                 GroupUrls = new string[0], GroupUrlsNoApprove = new string[0], GoogleSheetUrl = sheetUrl, Sleep = TimeSpan.Zero, LicenseKey = "any-key"
-            };
+            });
         }
 
         static string[][] Rows(string sheetUrl)

@@ -291,11 +291,11 @@ namespace Tests
         static Configuration NewConfig(params ConditionAndAction[] conditions)
         {
             File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ClientSecret.json"), "ClientSecret.json");
-            return new Configuration
+            return TempDirectory.Saving(new Configuration
             {
                 LicenseKey = "any-key", Urls = new[] { Watched, Other }, Sleep = TimeSpan.Zero, SleepBetweenPages = TimeSpan.Zero,
                 SenderGmail = "sender@gmail.com", SenderGmailPassword = "app-pass", GoogleSheetUrl = StandIns.NewSheet(Header), ConditionList = conditions
-            };
+            });
         }
 
         /// <summary>

@@ -1,5 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
+using System.Threading;
 using Xunit;
 
 // Configuration files are kept in the current directory, which the whole process shares.
@@ -13,6 +16,18 @@ namespace Tests
     public class TempDirectory : IDisposable
     {
         readonly string _Previous = Environment.CurrentDirectory;
+        static readonly List<Utilities.Configuration> _Saving = new List<Utilities.Configuration>();
+
+        /// <summary>
+        /// A configuration saves 5 s after its last write, into the directory current then. Dispose
+        /// waits for the saves of the configurations given here, so they land in this directory and
+        /// not in a later test's.
+        /// </summary>
+        public static T Saving<T>(T config) where T : Utilities.Configuration
+        {
+            _Saving.Add(config);
+            return config;
+        }
 
         public TempDirectory()
         {
@@ -25,6 +40,9 @@ namespace Tests
 
         public void Dispose()
         {
+            foreach (var config in _Saving)
+                ((Thread)typeof(Utilities.Configuration).GetField("_SaveXmlThread", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(config))?.Join();
+            _Saving.Clear();
             Environment.CurrentDirectory = _Previous;
         }
     }
